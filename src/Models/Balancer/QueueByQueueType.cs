@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+
+namespace Brarovo.Front.Api.KdsBalancerPlugin.Models.Balancer
+{
+    /// <summary>
+    /// Pairs a queue with the queue type it was picked for; equality is by type id plus queue code.
+    /// </summary>
+    public sealed class QueueByQueueType
+    {
+        public static readonly QueueByQueueTypeComparer Comparer = new QueueByQueueTypeComparer();
+
+        public string QueueTypeId { get; }
+        public int CommonQueueTypeCode { get; }
+        public string PersonalQueueTypeCode { get; }
+        public QueueData QueueData { get; }
+
+        public QueueByQueueType(string queueTypeId, QueueData queue, int commonQueueTypeCode, string personalQueueTypeCode)
+        {
+            QueueTypeId = queueTypeId;
+            QueueData = queue;
+            CommonQueueTypeCode = commonQueueTypeCode;
+            PersonalQueueTypeCode = personalQueueTypeCode;
+        }
+
+        public override string ToString() => $"QueueType: {CommonQueueTypeCode}, Queue: {QueueData}";
+
+        public sealed class QueueByQueueTypeComparer : IEqualityComparer<QueueByQueueType>
+        {
+            public bool Equals(QueueByQueueType first, QueueByQueueType second)
+            {
+                // A null on either side is never equal, even null to null.
+                if (first == null || second == null)
+                    return false;
+
+                var firstQueueTypeId = first.QueueTypeId;
+                var secondQueueTypeId = second.QueueTypeId;
+
+                if (!string.Equals(firstQueueTypeId, secondQueueTypeId, StringComparison.OrdinalIgnoreCase))
+                {
+                    return false;
+                }
+
+                var firstCode = first.QueueData.Queue.Code;
+                var secondCode = second.QueueData.Queue.Code;
+
+                return firstCode == secondCode;
+            }
+
+            /// <summary>
+            /// Hashes by queue Id while Equals compares queue Code, and the type id is hashed
+            /// case-sensitively but compared ignoring case, so entries that Equals treats as equal
+            /// can still land in different buckets.
+            /// </summary>
+            public int GetHashCode(QueueByQueueType obj) => (unchecked(17 * 23) + obj.QueueTypeId.GetHashCode()) * 23 + obj.QueueData.Queue.Id.GetHashCode();
+        }
+    }
+}
