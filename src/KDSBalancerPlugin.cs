@@ -352,7 +352,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin
             // block the UI. Any exception is logged and goes no further.
             _subscriptions.Add(_buttonService.AddButtonToPluginsMenu("KDS: обновить конфигурацию", _ =>
             {
-                _ = Task.Run(() =>
+                Task.Run(() =>
                 {
                     try
                     {

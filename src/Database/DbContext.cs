@@ -12,9 +12,9 @@ internal sealed class DbContext : IDbContext
 {
     private readonly string _connectionString;
     private readonly IPluginLogger _logger;
-    private readonly Models.Settings.PluginSettings _pluginSettings;
+    private readonly KdsBalancerPlugin.Models.Settings.PluginSettings _pluginSettings;
 
-    public DbContext(string connectionString, IPluginLogger logger, Models.Settings.PluginSettings pluginSettings)
+    public DbContext(string connectionString, IPluginLogger logger, KdsBalancerPlugin.Models.Settings.PluginSettings pluginSettings)
     {
         CheckThat.IsNotNull(connectionString, nameof(connectionString));
         CheckThat.IsNotNull(logger, nameof(logger));

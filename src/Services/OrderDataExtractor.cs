@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Brarovo.Front.Api.KdsBalancerPlugin.Models.Dto;
+using Brarovo.Front.Api.KdsBalancerPlugin.Models.Dto.Adapter;
 using Brarovo.Front.Api.KdsBalancerPlugin.Models.Entities;
 using Brarovo.Front.Api.KdsBalancerPlugin.Models.Enums;
 using Brarovo.Front.Api.KdsBalancerPlugin.Models.Context;
@@ -212,7 +213,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             var orderContext = new OrderContext(kitchenOrder.BaseOrderId, kitchenOrder.Id, kitchenOrder.Number,
                 orderStatus,  orderData.OrderStatus, orderData.State, kitchenOrder.OriginName, isPaymentProcessed, orderData.SkipCar,
                 paymentTypes, orderTypeId, kitchenOrder.ProcessingStatus, items, deletedItems, orderData.IsParked,
-                orderData.SkipForward, firstOrderItemsList, orderData.OrderItems.ToList());
+                orderData.SkipForward, firstOrderItemsList, orderData.OrderItems.ToList(),
+                _externalDataManager.GetKitchenOrderData<KitchenOrderData>(kitchenOrder)?.Queue?.QueueCode ?? -1);
 
             return (eventContext, bumpContext, orderContext);
         }

@@ -15,7 +15,7 @@ using Brarovo.Front.Api.KdsBalancerPlugin.Utils;
 
 namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
 {
-    internal sealed class PipelineManager : IEventQueueManager<(EventContext, BumpContext)>
+    internal sealed class PipelineManager : IEventQueueManager<(EventContext eventContext, BumpContext bumpContext)>
     {
         /// <summary>
         /// Each order gets its own block with one worker, so events of one order run one at a time
@@ -162,7 +162,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 {
                     // A failed kitchen-order update is logged only. The event continues unchanged
                     // and is not marked as failed.
-                    _logger.Error(ex, $"Error updating kitchen order in {nameof(kitchenOrderUpdaterBlock)}.");
+                    _logger.Error(ex, $"Error updating kitchen order in kitchenOrderUpdaterBlock.");
                     return (e.Item1, e.Item2);
                 }
             }, s_QueueOptions);

@@ -50,7 +50,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 Settings.Default.ClearTimeoutSec,
                 Settings.Default.UseReceiptTemplate,
                 useReceipt,
-                incomingOrdersBufferSizeInterval: 30, // default value since not using now
+                clearingIntervalSec: 30, // default value since not using now
                 Settings.Default.IsEnabled,
                 Settings.Default.LogLevel,
                 Settings.Default.DataTtlHours,

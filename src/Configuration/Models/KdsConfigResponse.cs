@@ -8,7 +8,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Configuration.Models
         /// <summary>
         /// Represent deserialized json by braratroWeb, that contains snapshot of braratroWeb database: QueueGroups, QueueTypes, Terminals.
         /// </summary>
-        public Data Data { get; set; }
+        public KdsBalancerPlugin.Models.Dto.Config.Data Data { get; set; }
 
         public bool Error { get; set; }
 

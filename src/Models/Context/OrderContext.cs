@@ -67,6 +67,12 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Models.Context
         public bool SkipForward { get; }
 
         /// <summary>
+        /// Code of the order's queue as last published in its kitchen order data; -1 when the
+        /// order has no queue yet, which skips the queue check of the routing.
+        /// </summary>
+        public int QueueCode { get; }
+
+        /// <summary>
         /// Values are stored as given; orderItems is not checked for null here even though
         /// OrderItems is documented as never null.
         /// </summary>
@@ -88,7 +94,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Models.Context
             bool isParked,
             bool skipForward,
             IReadOnlyCollection<OrderItem>? previousOrderItems,
-            IReadOnlyCollection<OrderItem>? orderItems)
+            IReadOnlyCollection<OrderItem>? orderItems,
+            int queueCode)
         {
             OrderId = orderId;
             KitchenOrderId = kitchenOrderId;
@@ -108,6 +115,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Models.Context
             SkipForward = skipForward;
             PreviousOrderItems = previousOrderItems;
             OrderItems = orderItems;
+            QueueCode = queueCode;
         }
     }
 }

@@ -59,7 +59,7 @@ internal sealed class BalanceResultRepository : BaseRepository, IBalanceResultRe
         return GetData(connection => connection.QueryFirstOrDefault<BalanceResult>(getStatement,
             new
             {
-                kitchenOrderId
+                KitchenOrderId = kitchenOrderId
             }));
     }
 

@@ -1,0 +1,8 @@
+namespace Brarovo.Front.Api.KdsBalancerPlugin.Models.Enums
+{
+    public enum BalancingMode
+    {
+        Default,
+        ByTerminal
+    }
+}
