@@ -142,8 +142,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin
         }
 
         /// <summary>
-        /// Both services come from the container as singletons. A fault in either one is logged and
-        /// does not affect the other.
+        /// The services come from the container as singletons. A fault in any one of them is logged
+        /// and does not affect the others.
         /// </summary>
         private void StartBackgroundServices(ServiceProvider provider)
         {
@@ -151,6 +151,9 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin
                 .ContinueWith(t => HandleFaultedTask(t), TaskContinuationOptions.OnlyOnFaulted);
 
             provider.GetRequiredService<CacheClearingService>().StartAsync(CancellationToken.None)
+                .ContinueWith(t => HandleFaultedTask(t), TaskContinuationOptions.OnlyOnFaulted);
+
+            provider.GetRequiredService<MetricPublisher>().StartAsync(CancellationToken.None)
                 .ContinueWith(t => HandleFaultedTask(t), TaskContinuationOptions.OnlyOnFaulted);
         }
 
@@ -294,6 +297,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin
             _services.AddSingleton<IOrderItemSlipRepository, OrderItemSlipRepository>();
             _services.AddSingleton<IBalanceResultRepository, BalanceResultRepository>();
             _services.AddSingleton<IComboTagService, ComboTagService>();
+            AddMetrics();
             _services.AddSingleton<IMetricProvider, MetricProvider>();
             _services.AddSingleton<MetricPublisher>();
             _services.AddSingletonAs<ByOrderBalancer, IBalancer, IHasCache>();

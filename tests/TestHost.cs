@@ -1,4 +1,6 @@
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Brarovo.Front.Api.StandIn;
 using Xunit;
 
@@ -17,6 +19,52 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             var dataDirectory = Path.Combine(Path.GetTempPath(), "kds-tests", Guid.NewGuid().ToString("N"));
             Host.Reset(dataDirectory);
             return dataDirectory;
+        }
+
+        private static CloudServer s_cloud;
+
+        /// <summary>
+        /// The cloud stand-in of this test run, on a free localhost port, with the example's
+        /// configuration (kds-config.json beside the tests).
+        /// </summary>
+        public static CloudServer Cloud => s_cloud ??= new CloudServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "kds-config.json"), FreePort());
+
+        /// <summary>
+        /// Resets the host, reloads the cloud stand-in from its file, points the cloud client and
+        /// the combo client at it and constructs the plug-in, which fetches its configuration.
+        /// fillHost fills the reset host (menu, sections) before the plug-in reads it.
+        /// </summary>
+        public static KDSBalancerPlugin StartPlugin(Action fillHost = null)
+        {
+            Reset();
+            fillHost?.Invoke();
+            Cloud.Reload();
+            Host.CloudAddress = Cloud.Address.ToString();
+            Properties.Settings.Default["KouComboServiceUrl"] = Cloud.Address.ToString();
+            return new KDSBalancerPlugin();
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Waits up to ten seconds for what the plug-in does in the background; fails with what
+        /// was awaited.
+        /// </summary>
+        public static void WaitFor(Func<bool> condition, string what)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < deadline, $"Timed out waiting for {what}.");
+                Thread.Sleep(50);
+            }
         }
     }
 }

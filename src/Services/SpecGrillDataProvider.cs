@@ -100,7 +100,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                         var isCompressReceipt = kitchenOrderProductItem.Product.ProductTags?.Any(t => t.Group.Equals(sgTag) && (string.IsNullOrEmpty(t.Value) || t.Value == "Enabled")) == true;
                         var oldProductItemModifiersPrintStrings = CompressedModifiers(newKitchenOrderItemRemoveModifiers, isCompressReceipt).ToList();
                         if (oldProductItemModifiersPrintStrings.Any())
-                            documents.Add(new SpecGrillDocumentData(lineName, cashName, psgTag, sgTag,
+                            documents.Add(new SpecGrillDocumentData(lineName, cashName, sgTag, psgTag,
                                 kitchenOrderProductItem, order, true,
                                 newKitchenOrderItemRemoveModifiers,
                                 oldProductItemModifiersPrintStrings));
@@ -116,7 +116,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                         var isCompress = kitchenOrderProductItem.Product.ProductTags?.Any(t => t.Group.Equals(sgTag) && (string.IsNullOrEmpty(t.Value) || t.Value == "Enabled")) == true;
                         var printModifiersStrings = CompressedModifiers(modifiersForPrint, isCompress).ToList();
                         if (printModifiersStrings.Any())
-                            documents.Add(new SpecGrillDocumentData(lineName, cashName, psgTag, sgTag, kitchenOrderProductItem, order, false, modifiersForPrint, printModifiersStrings));
+                            documents.Add(new SpecGrillDocumentData(lineName, cashName, sgTag, psgTag, kitchenOrderProductItem, order, false, modifiersForPrint, printModifiersStrings));
                     }
                 }
 

@@ -43,9 +43,11 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 return null;
             }
 
-            // The queue check compares the order's queue (orderContext.QueueCode, the queue last
-            // published for it) with the queues this terminal shows; queueContext is not used.
-            if (!ShouldBeShownOnTerminal(predicate, orderContext, predicate.QueueCodes))
+            // The queue check asks whether the queue last published for the order
+            // (orderContext.QueueCode, -1 before the first publication) is still one of the queues
+            // it was balanced to now; the published "queue" is only the first of them.
+            var queueCodes = queueContext.QueuesByQueueTypes.Select(queue => queue.QueueData.Queue.Code).ToArray();
+            if (!ShouldBeShownOnTerminal(predicate, orderContext, queueCodes))
             {
                 return null;
             }

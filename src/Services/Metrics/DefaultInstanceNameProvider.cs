@@ -37,7 +37,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services.Metrics {
                         // the process ID.
                         var pidValue   = (int)counterPid.NextValue();
 
-                        if (pidValue == currentNProcess.Id) {
+                        // Mono reads 0 here and names each instance "<pid>/<name>" instead.
+                        if (pidValue == currentNProcess.Id || instanceName.StartsWith($"{currentNProcess.Id}/")) {
                             return instanceName;
                         }
                     }

@@ -28,6 +28,9 @@ internal sealed class ViewManager : IViewManager
     /// <summary>The number typed into an input dialog or the index chosen; null cancels.</summary>
     public int? Answer { get; set; }
 
+    /// <summary>The chooser item picked, by its text; null: <see cref="Answer"/> is the index.</summary>
+    public string Choice { get; set; }
+
     public IReadOnlyList<string> ErrorPopups
     {
         get { lock (_gate) return _errorPopups.ToArray(); }
@@ -41,11 +44,13 @@ internal sealed class ViewManager : IViewManager
         lock (_gate) _errorPopups.Add(message);
     }
 
-    public int ShowChooserPopup(string title, string[] items) => Answer ?? -1;
+    public int ShowChooserPopup(string title, string[] items) =>
+        Choice != null ? Array.IndexOf(items, Choice) : Answer ?? -1;
 
     public void Reset()
     {
         Answer = null;
+        Choice = null;
         lock (_gate) _errorPopups.Clear();
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the host's plug-in API, written for this project: what a driver (the example
 // program, the tests) uses to play the host's part.
+using Brarovo.Front.Api.CloudApi.Client;
 using Brarovo.Front.Api.Data.Assortment;
 using Brarovo.Front.Api.Data.Organization.Sections;
 
@@ -32,6 +33,8 @@ public static class Host
         Operations.Reset();
         Notifications.Reset();
         Log.Reset();
+        CloudContext.Reset();
+        CloudConnection.Reset();
         lock (_gate)
         {
             _shutdownReasons.Clear();
@@ -61,6 +64,20 @@ public static class Host
         Operations.CallExternalOperation(serviceName, operationName, request);
 
     /// <summary>
+    /// Plays the cloud: calls the [CloudOperation] method of this name that a plug-in registered
+    /// through CloudContext (the last one registered) with the JSON as its argument, and returns
+    /// its result as JSON (null for none); throws if none is registered.
+    /// </summary>
+    public static string CallCloudOperation(string operationName, string requestJson) =>
+        CloudContext.Call(operationName, requestJson);
+
+    /// <summary>
+    /// The base address of the vendor cloud the cloud client calls and the connection status
+    /// watches; http://localhost:5080/ unless set. Not changed by Reset.
+    /// </summary>
+    public static string CloudAddress { get; set; } = "http://localhost:5080/";
+
+    /// <summary>
     /// What the user answers to every dialog: the number typed into an input dialog or the index
     /// chosen in a chooser. Null cancels the dialog.
     /// </summary>
@@ -68,6 +85,16 @@ public static class Host
     {
         get => Operations.ViewManager.Answer;
         set => Operations.ViewManager.Answer = value;
+    }
+
+    /// <summary>
+    /// The item the user picks in a chooser, by its text (one not offered cancels the chooser);
+    /// when null, the chooser takes <see cref="DialogAnswer"/> as the index.
+    /// </summary>
+    public static string ChooserAnswer
+    {
+        get => Operations.ViewManager.Choice;
+        set => Operations.ViewManager.Choice = value;
     }
 
     /// <summary>What GetHostTerminalSettings reports; true after Reset.</summary>
@@ -92,6 +119,15 @@ public static class Host
 
     /// <summary>Every log line, "LEVEL text", oldest first.</summary>
     public static IReadOnlyList<string> LogLines => Log.Lines;
+
+    /// <summary>The captions of the plug-ins menu buttons, in the order they were added.</summary>
+    public static IReadOnlyList<string> PluginsMenuButtons => Operations.PluginsMenuCaptions;
+
+    /// <summary>The captions of the service menu buttons, in the order they were added.</summary>
+    public static IReadOnlyList<string> ServiceMenuButtons => Operations.ServiceMenuCaptions;
+
+    /// <summary>The external operations registered, as (service name, operation name).</summary>
+    public static IReadOnlyList<(string Service, string Operation)> ExternalOperations => Operations.ExternalOperationNames;
 
     /// <summary>Every external notification invoked (by anyone), oldest first.</summary>
     public static IReadOnlyList<(string Name, string Data)> ExternalNotifications => Operations.InvokedNotifications;

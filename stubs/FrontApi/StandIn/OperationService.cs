@@ -61,6 +61,21 @@ internal sealed class OperationService : IOperationService
         get { lock (_gate) return _prints.ToArray(); }
     }
 
+    public IReadOnlyList<string> PluginsMenuCaptions
+    {
+        get { lock (_gate) return _pluginsMenu.Select(button => button.Caption).ToArray(); }
+    }
+
+    public IReadOnlyList<string> ServiceMenuCaptions
+    {
+        get { lock (_gate) return _serviceMenu.Select(button => button.Caption).ToArray(); }
+    }
+
+    public IReadOnlyList<(string Service, string Operation)> ExternalOperationNames
+    {
+        get { lock (_gate) return _externalOperations.Keys.ToArray(); }
+    }
+
     #region Driver side
 
     public void Reset()
@@ -229,12 +244,23 @@ internal sealed class OperationService : IOperationService
         });
     }
 
+    /// <summary>A subscriber to the cloud connection status is told the state as it subscribes.</summary>
     public IObservable<string> GetExternalNotificationSubscription(string subscriptionName)
     {
+        IObservable<string> channel;
         lock (_gate)
         {
-            return GetNotificationChannel(subscriptionName).AsObservable();
+            channel = GetNotificationChannel(subscriptionName).AsObservable();
         }
+
+        return subscriptionName != CloudConnection.SubscriptionName
+            ? channel
+            : Observable.Create<string>(observer =>
+            {
+                var subscription = channel.Subscribe(observer);
+                CloudConnection.Probe();
+                return subscription;
+            });
     }
 
     /// <summary>Records the notification, then delivers it to the subscribers of its name.</summary>
