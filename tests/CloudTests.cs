@@ -12,14 +12,12 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
     /// </summary>
     public sealed class CloudTests
     {
-        private const string Service = "Brarovo.Front.Api.KDSBalancerPlugin";
-
         [Fact]
         public void StartFetchesTheConfigurationAndWritesItToConfigJson()
         {
             using var plugin = TestHost.StartPlugin();
 
-            var terminals = Call("GetTerminals", "{}")["data"];
+            var terminals = TestHost.Call("GetTerminals", "{}")["data"];
             Assert.Equal(new[] { "GRILL1", "GRILL2", "BAR1", "BAR2", "EXPO1" }, terminals.Select(t => (string)t["code"]));
             Assert.Equal(new[] { true, true, true, false, true }, terminals.Select(t => (bool)t["enabled"]));
             Assert.Equal(5, Saved()["Terminals"].Count());
@@ -31,10 +29,10 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             // Slow: the plug-in waits 15 s for the cloud, then tries 10 times 7 s apart.
             TestHost.StartPlugin().Dispose();
             Host.CloudAddress = "http://localhost:1/";
-            using var plugin = Restart();
+            using var plugin = TestHost.Restart();
 
             Assert.Contains(("CloudApiConnectionStatus", "Inactive"), Host.ExternalNotifications);
-            Assert.Equal(5, Call("GetTerminals", "{}")["data"].Count());
+            Assert.Equal(5, TestHost.Call("GetTerminals", "{}")["data"].Count());
         }
 
         [Fact]
@@ -60,10 +58,10 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             ((JArray)push["data"]["terminals"]).RemoveAt(4);
 
             // The plug-in registers its cloud operations in the background.
-            TestHost.WaitFor(() => TryCallCloud("UpdateKdsConfig", push.ToString()), "the cloud operation");
+            TestHost.WaitFor(() => TestHost.TryCallCloud("UpdateKdsConfig", push.ToString()), "the cloud operation");
             Host.CallCloudOperation("UpdateKdsConfig", "{}");
 
-            Assert.Equal(4, Call("GetTerminals", "{}")["data"].Count());
+            Assert.Equal(4, TestHost.Call("GetTerminals", "{}")["data"].Count());
             Assert.Equal(new[] { 4, 1, 2 }, new[] { "Terminals", "QueueGroups", "QueueTypes" }.Select(key => Saved()[key].Count()));
             Assert.Contains(Host.LogLines, line => line.Contains("Received empty KdsConfigResponse!"));
         }
@@ -73,9 +71,9 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
         {
             using var plugin = TestHost.StartPlugin();
 
-            var grill = Call("GetTerminalStatus", "{\"code\":\"GRILL2\"}");
+            var grill = TestHost.Call("GetTerminalStatus", "{\"code\":\"GRILL2\"}");
             Assert.Equal((false, "Спецгриль", true), ((bool)grill["error"], (string)grill["Name"], (bool)grill["IsActive"]));
-            var unknown = Call("GetTerminalStatus", "{\"code\":\"NONE\"}");
+            var unknown = TestHost.Call("GetTerminalStatus", "{\"code\":\"NONE\"}");
             Assert.Equal((true, "Не найден терминал с кодом NONE."), ((bool)unknown["error"], (string)unknown["message"]));
         }
 
@@ -84,13 +82,13 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
         {
             using var plugin = TestHost.StartPlugin();
 
-            var answer = Call("ChangeTerminalStatus", "{\"code\":\"GRILL1\",\"active\":false}");
+            var answer = TestHost.Call("ChangeTerminalStatus", "{\"code\":\"GRILL1\",\"active\":false}");
 
             Assert.Equal((false, false), ((bool)answer["error"], (bool)answer["isActive"]));
             // GRILL2 shows only queue 102, which GRILL1 switched off; EXPO1 shows more queues.
             Assert.Equal(new[] { false, false, true }, new[] { "GRILL1", "GRILL2", "EXPO1" }.Select(TestHost.Cloud.IsTerminalActive));
             Assert.False(IsActive("GRILL2"));
-            var again = Call("ChangeTerminalStatus", "{\"code\":\"GRILL1\",\"active\":false}");
+            var again = TestHost.Call("ChangeTerminalStatus", "{\"code\":\"GRILL1\",\"active\":false}");
             Assert.Equal("Терминал уже находится в запрашиваемом состоянии.", (string)again["message"]);
         }
 
@@ -99,7 +97,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
         {
             using var plugin = TestHost.StartPlugin();
 
-            var answer = Call("SetBatchTerminalStatus", "{\"disableTerminals\":[\"BAR1\"],\"enableTerminals\":[\"BAR2\"]}");
+            var answer = TestHost.Call("SetBatchTerminalStatus", "{\"disableTerminals\":[\"BAR1\"],\"enableTerminals\":[\"BAR2\"]}");
 
             Assert.Equal(("Success", JTokenType.Null), ((string)answer["status"], answer["terminalStatuses"].Type));
             TestHost.WaitFor(() => Host.ExternalNotifications.Any(n => n.Name == "BatchTerminalStatusChangeNotification"), "the notification");
@@ -107,7 +105,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             Assert.Equal("Success", (string)notification["status"]);
             Assert.Equal(new[] { "BAR1 False", "BAR2 True" }, notification["terminalStatuses"].Select(t => $"{t["code"]} {t["isActive"]}"));
             Assert.Equal(new[] { false, true }, new[] { "BAR1", "BAR2" }.Select(TestHost.Cloud.IsTerminalActive));
-            var refused = Call("SetBatchTerminalStatus", "{\"disableTerminals\":[\"NONE\"],\"enableTerminals\":[\"BAR1\"]}");
+            var refused = TestHost.Call("SetBatchTerminalStatus", "{\"disableTerminals\":[\"NONE\"],\"enableTerminals\":[\"BAR1\"]}");
             Assert.Equal(("Fail", "Terminal with code [NONE] is not found."), ((string)refused["status"], (string)refused["error"]["details"]));
         }
 
@@ -117,42 +115,19 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             TestHost.StartPlugin().Dispose();
             File.WriteAllText(DataFile("SetBatchTerminalStatus_OriginalStatuses.json"), "{\"BAR2\":true}");
 
-            using var plugin = Restart();
+            using var plugin = TestHost.Restart();
 
             Assert.True(IsActive("BAR2"));
             Assert.True(TestHost.Cloud.IsTerminalActive("BAR2"));
             Assert.False(File.Exists(DataFile("SetBatchTerminalStatus_OriginalStatuses.json")));
         }
 
-        /// <summary>Starts a plug-in again on the same data directory.</summary>
-        private static KDSBalancerPlugin Restart()
-        {
-            Host.Reset(PluginContext.Integration.GetDataStorageDirectoryPath());
-            return new KDSBalancerPlugin();
-        }
-
         private static string DataFile(string name) => Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), name);
 
         private static JObject Saved() => JObject.Parse(File.ReadAllText(DataFile("config.json")));
 
-        private static JObject Call(string operation, string request) =>
-            JObject.Parse(Host.CallExternalOperation(Service, operation, request));
-
         private static bool IsActive(string code) =>
-            (bool)Call("GetTerminals", "{}")["data"].Single(t => (string)t["code"] == code)["enabled"];
-
-        private static bool TryCallCloud(string operation, string request)
-        {
-            try
-            {
-                Host.CallCloudOperation(operation, request);
-                return true;
-            }
-            catch (InvalidOperationException)
-            {
-                return false;
-            }
-        }
+            (bool)TestHost.Call("GetTerminals", "{}")["data"].Single(t => (string)t["code"] == code)["enabled"];
 
         /// <summary>A change made in the cloud's back office.</summary>
         private static void SetInCloud(string code, bool active)

@@ -15,7 +15,6 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
     /// </summary>
     public sealed class PipelineTests
     {
-        private const string Service = "Brarovo.Front.Api.KDSBalancerPlugin";
         private const string DataKey = "Brarovo.Front.Api.KDSBalancePlugin.Data";
         private static readonly Guid Hot = new("10000000-0000-0000-0000-000000000001");
         private static readonly Guid Bar = new("10000000-0000-0000-0000-000000000002");
@@ -77,13 +76,13 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             Bump("GRILL1", order.Kitchen.Id);
             WaitForData(order, d => (int)d["state"] == 3);
 
-            var orders = Call("GetLastOrders", "{\"terminal\":\"GRILL1\",\"count\":10}")["orders"];
+            var orders = TestHost.Call("GetLastOrders", "{\"terminal\":\"GRILL1\",\"count\":10}")["orders"];
 
             var last = Assert.Single(orders);
             Assert.Equal(5, (int)last["orderNumber"]);
             Assert.Equal(3, (int)last["state"]["state"]);
             Assert.Equal("Burger", (string)last["items"].Single()["name"]);
-            Assert.Empty(Call("GetLastOrders", "{\"terminal\":\"BAR1\",\"count\":10}")["orders"]);
+            Assert.Empty(TestHost.Call("GetLastOrders", "{\"terminal\":\"BAR1\",\"count\":10}")["orders"]);
         }
 
         [Theory]
@@ -147,9 +146,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             }
 
             // The host comes back with its orders; the plug-in's data directory stays.
-            Host.Reset(PluginContext.Integration.GetDataStorageDirectoryPath());
-            Host.AddOrUpdateOrder(order.Order, order.Kitchen);
-            using var plugin = new KDSBalancerPlugin();
+            using var plugin = TestHost.Restart(() => Host.AddOrUpdateOrder(order.Order, order.Kitchen));
             PushSecondHallGrill();
 
             Assert.Equal(103, (int)WaitForData(AddOrder(2, Hot), d => true)["queue"]["queue_code"]);
@@ -187,18 +184,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             queue["code"] = 103;
             queues.Add(queue);
             // The plug-in registers its cloud operations in the background.
-            TestHost.WaitFor(() =>
-            {
-                try
-                {
-                    Host.CallCloudOperation("UpdateKdsConfig", push.ToString());
-                    return true;
-                }
-                catch (InvalidOperationException)
-                {
-                    return false;
-                }
-            }, "the configuration push");
+            TestHost.WaitFor(() => TestHost.TryCallCloud("UpdateKdsConfig", push.ToString()), "the configuration push");
         }
 
         /// <summary>Adds an order with one item per kitchen section (hot: Burger, bar: Cola), 100 to pay.</summary>
@@ -239,9 +225,6 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             data["actions"].Select(a => $"{a["terminalCode"]}:{a["accessLevel"]["action"]}:{a["accessLevel"]["bumpToStatusCode"]}").ToArray();
 
         private static JObject Bump(string terminal, Guid orderId) =>
-            Call("Bump", new JObject { ["terminal"] = terminal, ["orderId"] = orderId }.ToString());
-
-        private static JObject Call(string operation, string request) =>
-            JObject.Parse(Host.CallExternalOperation(Service, operation, request));
+            TestHost.Call("Bump", new JObject { ["terminal"] = terminal, ["orderId"] = orderId }.ToString());
     }
 }

@@ -2,6 +2,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using Brarovo.Front.Api.StandIn;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 // The host stand-in and the plug-in's settings are process-wide, so the tests run one at a time.
@@ -11,6 +12,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
 {
     internal static class TestHost
     {
+        private const string Service = "Brarovo.Front.Api.KDSBalancerPlugin";
+
         /// <summary>
         /// Resets the host stand-in onto a new, empty data directory and returns its path.
         /// </summary>
@@ -42,6 +45,40 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             Host.CloudAddress = Cloud.Address.ToString();
             Properties.Settings.Default["KouComboServiceUrl"] = Cloud.Address.ToString();
             return new KDSBalancerPlugin();
+        }
+
+        /// <summary>
+        /// Starts a plug-in again on the same data directory, as after a restart of the host;
+        /// fillHost gives the reset host what it holds again (orders) before the plug-in starts.
+        /// </summary>
+        public static KDSBalancerPlugin Restart(Action fillHost = null)
+        {
+            Host.Reset(PluginContext.Integration.GetDataStorageDirectoryPath());
+            fillHost?.Invoke();
+            return new KDSBalancerPlugin();
+        }
+
+        /// <summary>
+        /// Calls an external operation of the plug-in and reads its JSON answer.
+        /// </summary>
+        public static JObject Call(string operation, string request) =>
+            JObject.Parse(Host.CallExternalOperation(Service, operation, request));
+
+        /// <summary>
+        /// Has the cloud call one of the plug-in's cloud operations; false while the plug-in has
+        /// not registered them yet (it does so in the background).
+        /// </summary>
+        public static bool TryCallCloud(string operation, string request)
+        {
+            try
+            {
+                Host.CallCloudOperation(operation, request);
+                return true;
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
+            }
         }
 
         private static int FreePort()
