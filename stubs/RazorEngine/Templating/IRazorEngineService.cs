@@ -24,11 +24,6 @@ namespace RazorEngine.Templating
         void CompileTemplate(string name, string templateSource, Type modelType);
 
         /// <summary>
-        /// Whether a template has been compiled under <paramref name="name"/>.
-        /// </summary>
-        bool IsTemplateCompiled(string name);
-
-        /// <summary>
         /// Renders the template compiled under <paramref name="name"/> with <paramref name="model"/>.
         /// </summary>
         /// <exception cref="InvalidOperationException">No template has been compiled under that name.</exception>

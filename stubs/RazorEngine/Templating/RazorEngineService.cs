@@ -117,12 +117,6 @@ namespace RazorEngine.Templating
         }
 
         /// <inheritdoc />
-        public bool IsTemplateCompiled(string name)
-        {
-            return name != null && _engines.ContainsKey(name);
-        }
-
-        /// <inheritdoc />
         public string RunTemplate(string name, Type modelType, object model)
         {
             if (name == null || !_engines.TryGetValue(name, out var engine))
