@@ -11,7 +11,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
 {
     /// <summary>
     /// The order pipeline on the example's configuration (see CloudTests), with a second hall queue
-    /// 103 of the hot type pushed in, so hot items of a hall order may go to 101 or 103.
+    /// 103 of the hot type pushed in, so hot items of a hall order may go to 101 or 103, and a
+    /// terminal GRILL3 that shows only 103.
     /// </summary>
     public sealed class PipelineTests
     {
@@ -28,8 +29,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             var second = AddOrder(2, Hot);
 
             Assert.Equal(new[] { 101, 201 }, data["queues"].Select(q => (int)q["queue_code"]));
-            Assert.Equal(new[] { "GRILL1:1:3", "GRILL2:1:3", "BAR1:1:3", "EXPO1:0:" }, Actions(data));
-            Assert.Equal(new[] { "GRILL1:1:5", "GRILL2:1:5" }, Actions(data["items"].Single(i => (Guid)i["id"] == first.Kitchen.Items[0].Id)));
+            Assert.Equal(new[] { "GRILL1:1:3", "BAR1:1:3", "EXPO1:0:" }, Actions(data));
+            Assert.Equal(new[] { "GRILL1:1:5" }, Actions(data["items"].Single(i => (Guid)i["id"] == first.Kitchen.Items[0].Id)));
             Assert.Equal(0, (int)data["state"]);
             Assert.Equal(103, (int)WaitForData(second, d => true)["queue"]["queue_code"]);
 
@@ -40,8 +41,24 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             Host.AddOrUpdateOrder(first.Order, first.Kitchen);
             data = WaitForData(first, d => (bool)d["paid"]);
 
-            Assert.Equal(new[] { "GRILL1:1:3", "GRILL2:1:3", "BAR1:1:3", "EXPO1:1:4" }, Actions(data));
+            Assert.Equal(new[] { "GRILL1:1:3", "BAR1:1:3", "EXPO1:1:4" }, Actions(data));
             Assert.Contains((DataKey, first.Kitchen.ExternalData[DataKey].Value), Host.ExternalNotifications);
+        }
+
+        [Fact]
+        public void ATerminalThatShowsQueuesGetsOnlyTheOrdersBalancedToOneOfThem()
+        {
+            using var plugin = Start();
+            var hall = AddOrder(1, Hot, Bar);
+            Assert.Equal(new[] { "GRILL1:1:3", "BAR1:1:3", "EXPO1:0:" }, Actions(WaitForData(hall, d => true)));
+            var second = AddOrder(2, Hot);
+            var data = WaitForData(second, d => true);
+
+            Assert.Equal(103, (int)data["queue"]["queue_code"]);
+            Assert.Equal(new[] { "GRILL3:1:3" }, Actions(data));
+            hall.Order.ProcessedPaymentsSum = hall.Order.ResultSum;
+            Host.AddOrUpdateOrder(hall.Order, hall.Kitchen);
+            Assert.Contains("BAR1:1:3", Actions(WaitForData(hall, d => (bool)d["paid"])));
         }
 
         [Fact]
@@ -183,6 +200,12 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             queue["id"] = Guid.NewGuid().ToString();
             queue["code"] = 103;
             queues.Add(queue);
+            var terminals = (JArray)push["data"]["terminals"];
+            var terminal = (JObject)terminals[0].DeepClone();
+            terminal["id"] = Guid.NewGuid().ToString();
+            terminal["code"] = "GRILL3";
+            terminal["ordersPredicate"]["showQueueCodes"] = new JArray(103);
+            terminals.Add(terminal);
             // The plug-in registers its cloud operations in the background.
             TestHost.WaitFor(() => TestHost.TryCallCloud("UpdateKdsConfig", push.ToString()), "the configuration push");
         }

@@ -52,6 +52,12 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 return null;
             }
 
+            // A terminal with shown queue codes gets only the orders balanced to one of them.
+            if (predicate.QueueCodes.Count > 0 && !queueCodes.Any(predicate.QueueCodes.Contains))
+            {
+                return null;
+            }
+
             // The rules stay those of the configured terminal; only the code may be its backup's.
             // A null code means an active terminal whose OrderIds do not list this order.
             var (terminalCode, offline) = GetTerminalCode(terminal, orderContext.KitchenOrderId);
