@@ -408,9 +408,9 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin
                 item_states = kitchenOrder.Items.Select(a => new ItemStateDate
                 {
                     id = a.Id,
-                    name = (a as IKitchenOrderProductItem).Product.Name,
+                    name = (a as IKitchenOrderProductItem)?.Product.Name,
                     productId = a is IKitchenOrderProductItem ? (a as IKitchenOrderProductItem).Product.Id : Guid.Empty,
-                    productQty = (a as IKitchenOrderProductItem).Amount,
+                    productQty = (a as IKitchenOrderProductItem)?.Amount ?? 0,
                     states = new List<StateHistory> { new StateHistory
                     {
                         changed = DateTime.Now,
@@ -468,7 +468,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin
                         item, item.Deleted ? kitchen_order_data.deleted_items?.FirstOrDefault(a => a.id == item.Id)?.state : null,
                         state, k_order, order, isScipCarKey);
 
-                        foreach (var mod in (item as IKitchenOrderProductItem).Modifiers.Where(a => a.IsSeparate))
+                        foreach (var mod in (item as IKitchenOrderProductItem)?.Modifiers.Where(a => a.IsSeparate) ?? Enumerable.Empty<IKitchenOrderModifierItem>())
                         {
                             check = ResolveActions(actions, terminal, terminalCode, check,
                             mod, mod.Deleted ? kitchen_order_data.deleted_items?.FirstOrDefault(a => a.id == mod.Id)?.state : null,
@@ -507,13 +507,13 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin
                     deleted = item.Deleted,
                     actions = (actions.ContainsKey(item.Id) ? actions[item.Id] : new List<KVSAction>()).ToList()
                 });
-                foreach (var mod in (item as IKitchenOrderProductItem).Modifiers.Where(a => a.IsSeparate))
+                foreach (var mod in (item as IKitchenOrderProductItem)?.Modifiers.Where(a => a.IsSeparate) ?? Enumerable.Empty<IKitchenOrderModifierItem>())
                 {
                     items.Add(new KitchenOrderItemData
                     {
                         id = mod.Id,
                         item = mod,
-                        deleted = item.Deleted,
+                        deleted = item.Deleted || mod.Deleted,
                         parentItemId = item.Id,
                         actions = actions.ContainsKey(mod.Id) ? actions[mod.Id] : new List<KVSAction>()
                     });
@@ -682,9 +682,16 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin
                     var terminal = Config.Instance.terminals.FirstOrDefault(a => a.code == action.terminalCode);
                     if (terminal.printingStatus == 1)
                     {
-                        if (!IsItemPrintedOnTerminal(terminal, kitchenOrder.Items.FirstOrDefault(a => a.Id == item.id)))
+                        // Print checks of several orders can run at once, so each check and print
+                        // locks the terminal whose printed lists it changes. Separate modifiers are
+                        // not cooking items of the order and get no slip of their own.
+                        lock (terminal)
                         {
-                            PrintKitchenOrder(kitchenOrder, terminal, data.queues, item.id);
+                            var cookingItem = kitchenOrder.Items.FirstOrDefault(a => a.Id == item.id);
+                            if (cookingItem != null && !IsItemPrintedOnTerminal(terminal, cookingItem))
+                            {
+                                PrintKitchenOrder(kitchenOrder, terminal, data.queues, item.id);
+                            }
                         }
                     }
                 }

@@ -31,9 +31,13 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
     public class KDSBalancerPlugin : IFrontPlugin {
         /// <summary>
         /// The in-memory config, including terminal switches made since loading, is saved to
-        /// config.json on shutdown and read back on the next start.
+        /// config.json on shutdown and read back on the next start. The timers and the
+        /// unhandled-exception handler are released first.
         /// </summary>
         public void Dispose() {
+            timer?.Dispose();
+            timer2?.Dispose();
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
             var config_path = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "config.json");
             if (Config.Instance != null) {
                 File.WriteAllText(config_path, JsonConvert.SerializeObject(Config.Instance));
@@ -42,13 +46,12 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
 
 
         /// <summary>
-        /// The input is ASCII-encoded, so non-ASCII characters such as Cyrillic names all become
-        /// '?' before hashing, and texts differing only there hash the same. The output is 32
-        /// uppercase hex characters.
+        /// The input is UTF-8-encoded, so texts differing only in non-ASCII characters such as
+        /// Cyrillic names hash differently. The output is 32 uppercase hex characters.
         /// </summary>
         public static string CreateMD5(string input) {
             using (var md5 = MD5.Create()) {
-                var inputBytes = Encoding.ASCII.GetBytes(input);
+                var inputBytes = Encoding.UTF8.GetBytes(input);
                 var hashBytes = md5.ComputeHash(inputBytes);
 
                 var sb = new StringBuilder();
@@ -79,12 +82,14 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
 
         /// <summary>
         /// The plugin runs only when enabled in settings and only on the main terminal. Both checks
-        /// use PluginContext.Shutdown. Only the main-terminal check also returns, so a disabled
-        /// plugin still continues past the first check within this constructor.
+        /// use PluginContext.Shutdown and then return, so a plugin that fails either one sets
+        /// nothing up.
         /// </summary>
         public KDSBalancerPlugin() {
-            if (!Settings.Default.is_enabled)
+            if (!Settings.Default.is_enabled) {
                 PluginContext.Shutdown("Плагин не настроен для запуска");
+                return;
+            }
 
             var host_operations = PluginContext.Operations.GetHostTerminalSettings();
             var pos = PluginContext.Operations.GetHostTerminalPointsOfSale();
@@ -287,14 +292,13 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
             }
 
             if (can_start) {
+                // The busy flag is set before the task is started, so a request arriving while
+                // the task starts up is already answered by the checks above.
+                current_batch_request = ctx.Item1;
                 Task.Run(() => {
                     var old_state = new Dictionary<string, bool>();
                     try {
 
-
-                        // The busy flag is set inside the task, not before it is started, so two
-                        // different requests arriving together can both pass the check above.
-                        current_batch_request = ctx.Item1;
 
                         PluginContext.Log.Info("SetBatchTerminalStatus, " + ctx.Item1);
                         // The 30-second wait comes before any terminal changes. For that whole
@@ -412,8 +416,8 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
             try {
                 PluginContext.Log.Info($"{index}: ***********Main Bump start {request.orderId}, {request.terminal}");
                 WaitUntilConfig();
-                // A terminal code missing from the config gives null here, and the next line then
-                // throws. The finally block still logs and pauses.
+                // A terminal code missing from the config gives null here, and the order is then
+                // bumped alone, without its group.
                 var terminal = Config.Instance.terminals.FirstOrDefault(a => a.code == request.terminal);
 
 
@@ -422,7 +426,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
                 // When bumpAllMultiOrders is set, the group is either the parent plus its children
                 // (if this order has a parent) or this order's own children. The requested order
                 // is excluded from the sibling list because it is bumped separately at the end.
-                if (terminal.bumpAllMultiOrders) {
+                if (terminal?.bumpAllMultiOrders == true) {
                     IKitchenOrder current = PluginContext.Operations.GetKitchenOrderById(request.orderId);
 
                     if (current.GroupKitchenOrderId != null) {
@@ -516,7 +520,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
                         return (order: ctx.order, data: (KitchenOrderData)null);
                     }
                 })
-                .Where(a => a.data.order_state != OrderStatus.Deleted && !a.data.deleted)
+                .Where(a => a.data != null && a.data.order_state != OrderStatus.Deleted && !a.data.deleted)
                 .Where(a => a.data != null)
                 .Where(a => a.order.Items.Any(x => !x.Deleted && x.ProcessingStatus == KitchenOrderItemProcessingStatus.Idle)) ;
 
@@ -572,9 +576,8 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
                                 }
                             }
 
-                            // The cast assumes every kitchen item is a product item; any other
-                            // item type throws, and the whole order is skipped by the catch.
-                            foreach (var mod in ((IKitchenOrderProductItem)item).Modifiers) {
+                            // Only product items carry modifiers; any other item type has none.
+                            foreach (var mod in (item as IKitchenOrderProductItem)?.Modifiers ?? Enumerable.Empty<IKitchenOrderModifierItem>()) {
                                 if (mod.IsSeparate && mod.ProcessingStatus != KitchenOrderItemProcessingStatus.Served) {
                                     if (mod.Deleted) {
                                         var deleted_state = data.deleted_items.FirstOrDefault(a => a.id == mod.Id);
@@ -686,16 +689,24 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
                 // The changed-order queue is snapshotted and de-duplicated first. Then the
                 // snapshot ids are removed, so ids added during this tick stay for the next one.
                 // For example, three notifications for order A and one for B become two tasks, not
-                // four.
-                var handle_orders = this.kitchen_order_changed.ToList().Distinct();
-                kitchen_order_changed.RemoveAll(a => handle_orders.Contains(a));
+                // four. Both steps run under the queue's lock, as notifications add to it on other
+                // threads.
+                IEnumerable<Guid> handle_orders;
+                lock (kitchen_order_changed) {
+                    handle_orders = this.kitchen_order_changed.ToList().Distinct();
+                    kitchen_order_changed.RemoveAll(a => handle_orders.Contains(a));
+                }
                 foreach (var orderId in handle_orders) {
                     Task.Run(() => {
                         // If the order is already being handled, the event is dropped rather than
                         // requeued. The running handler reads the order again through
-                        // GetKitchenOrderData, and a later event will queue it again.
-                        if (in_progress.Contains(orderId)) {
-                            return;
+                        // GetKitchenOrderData, and a later event will queue it again. The check
+                        // and the mark are made under one lock, so two tasks cannot both pass.
+                        lock (in_progress) {
+                            if (in_progress.Contains(orderId)) {
+                                return;
+                            }
+                            in_progress.Add(orderId);
                         }
 
                         try {
@@ -709,6 +720,10 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
 
                         } catch (Exception ex) {
                             PluginContext.Log.Error(ex.ToString());
+                        } finally {
+                            lock (in_progress) {
+                                in_progress.Remove(orderId);
+                            }
                         }
 
                     });
@@ -1026,9 +1041,8 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
             PluginContext.Log.InfoFormat("Change item status {0} item: {1} state: {2} terminal {3}", orderId, itemId, state, terminal);
 
             var item = kitchen_order.Items.FirstOrDefault(a => a.Id == itemId);
-            // The ?. inside SelectMany yields null for non-product items, and SelectMany throws on
-            // that null.
-            var moditem = kitchen_order.Items.SelectMany(a => (a as IKitchenOrderProductItem)?.Modifiers).FirstOrDefault(a => a.Id == itemId);
+            // Non-product items carry no modifiers and give an empty sequence.
+            var moditem = kitchen_order.Items.SelectMany(a => (a as IKitchenOrderProductItem)?.Modifiers ?? Enumerable.Empty<IKitchenOrderModifierItem>()).FirstOrDefault(a => a.Id == itemId);
 
             if (item != null) {
                 // Passing -1 keeps the item's current processing status.
@@ -1053,9 +1067,9 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
                     if (state_data == null) {
                         statedata.item_states.Add(new ItemStateDate {
                             id = itemId,
-                            name = (item as IKitchenOrderProductItem).Product.Name,
-                            productId = (item as IKitchenOrderProductItem).Product.Id,
-                            productQty = (item as IKitchenOrderProductItem).Amount,
+                            name = (item as IKitchenOrderProductItem)?.Product.Name,
+                            productId = (item as IKitchenOrderProductItem)?.Product.Id ?? Guid.Empty,
+                            productQty = (item as IKitchenOrderProductItem)?.Amount ?? 0,
                             states = new List<StateHistory>()
                         });
                         state_data = statedata.item_states.FirstOrDefault(a => a.id == itemId);
@@ -1078,9 +1092,9 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
                         statedata.item_states.Add(new ItemStateDate {
                             id = itemId,
                             states = new List<StateHistory>(),
-                            name = (item as IKitchenOrderProductItem).Product.Name,
-                            productId = (item as IKitchenOrderProductItem).Product.Id,
-                            productQty = (item as IKitchenOrderProductItem).Amount
+                            name = (item as IKitchenOrderProductItem)?.Product.Name,
+                            productId = (item as IKitchenOrderProductItem)?.Product.Id ?? Guid.Empty,
+                            productQty = (item as IKitchenOrderProductItem)?.Amount ?? 0
                         });
                         state_data = statedata.item_states.FirstOrDefault(a => a.id == itemId);
                     }
@@ -1176,7 +1190,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
             PluginContext.Log.InfoFormat("Change item status (old) {0} item: {1} state: {2} terminal {3}", orderId, itemId, state, terminal);
 
             var item = kitchen_order.Items.FirstOrDefault(a => a.Id == itemId);
-            var moditem = PluginContext.Operations.GetKitchenOrderById(orderId).Items.SelectMany(a => (a as IKitchenOrderProductItem)?.Modifiers).FirstOrDefault(a => a.Id == itemId);
+            var moditem = PluginContext.Operations.GetKitchenOrderById(orderId).Items.SelectMany(a => (a as IKitchenOrderProductItem)?.Modifiers ?? Enumerable.Empty<IKitchenOrderModifierItem>()).FirstOrDefault(a => a.Id == itemId);
 
             if (item != null) {
                 PluginContext.Log.Info("Item: " + (item as IOrderProductItem)?.Product?.Name + ", deleted: " + item.Deleted);
@@ -1190,9 +1204,9 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
                     if (state_data == null) {
                         statedata.item_states.Add(new ItemStateDate {
                             id = itemId,
-                            name = (item as IKitchenOrderProductItem).Product.Name,
-                            productId = (item as IKitchenOrderProductItem).Product.Id,
-                            productQty = (item as IKitchenOrderProductItem).Amount,
+                            name = (item as IKitchenOrderProductItem)?.Product.Name,
+                            productId = (item as IKitchenOrderProductItem)?.Product.Id ?? Guid.Empty,
+                            productQty = (item as IKitchenOrderProductItem)?.Amount ?? 0,
                             states = new List<StateHistory>()
                         });
                         state_data = statedata.item_states.FirstOrDefault(a => a.id == itemId);
@@ -1211,9 +1225,9 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
                         statedata.item_states.Add(new ItemStateDate {
                             id = itemId,
                             states = new List<StateHistory>(),
-                            name = (item as IKitchenOrderProductItem).Product.Name,
-                            productId = (item as IKitchenOrderProductItem).Product.Id,
-                            productQty = (item as IKitchenOrderProductItem).Amount
+                            name = (item as IKitchenOrderProductItem)?.Product.Name,
+                            productId = (item as IKitchenOrderProductItem)?.Product.Id ?? Guid.Empty,
+                            productQty = (item as IKitchenOrderProductItem)?.Amount ?? 0
                         });
                         state_data = statedata.item_states.FirstOrDefault(a => a.id == itemId);
                     }
@@ -1248,7 +1262,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
                     if (state_data == null) {
                         statedata.item_states.Add(new ItemStateDate {
                             id = itemId,
-                            name = (item as IKitchenOrderProductItem).Product.Name,
+                            name = moditem.Product.Name,
                             productId = (moditem.Product.Id),
                             states = new List<StateHistory>(),
                             productQty = moditem.Amount
@@ -1268,7 +1282,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
                     if (state_data == null) {
                         statedata.item_states.Add(new ItemStateDate {
                             id = itemId,
-                            name = (moditem as IKitchenOrderProductItem).Product.Name,
+                            name = moditem.Product.Name,
                             productId = moditem.Product.Id,
                             states = new List<StateHistory>(),
                             productQty = moditem.Amount
@@ -1326,7 +1340,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
                                 }
                             }
 
-                            foreach (var mod in ((IKitchenOrderProductItem)item).Modifiers) {
+                            foreach (var mod in (item as IKitchenOrderProductItem)?.Modifiers ?? Enumerable.Empty<IKitchenOrderModifierItem>()) {
                                 if (mod.IsSeparate && mod.ProcessingStatus != KitchenOrderItemProcessingStatus.Served) {
                                     if (mod.Deleted) {
                                         var deleted_state = data.deleted_items.FirstOrDefault(a => a.id == mod.Id);
@@ -1735,7 +1749,9 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
 
             PluginContext.Log.Info("Kitchen order changed: " + ctx.Entity.Number);
             // Duplicates are allowed here; callback de-duplicates them per tick.
-            this.kitchen_order_changed.Add(ctx.Entity.Id);
+            lock (kitchen_order_changed) {
+                this.kitchen_order_changed.Add(ctx.Entity.Id);
+            }
             if (ctx.EventType == EntityEventType.Removed) {
                 ClearHashFromTerminalForOrder(ctx.Entity.Id);
             }
@@ -1743,9 +1759,12 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
 
         private static void ClearHashFromTerminalForOrder(Guid orderId) {
             foreach (var terminal in Config.Instance.terminals) {
-                if (terminal.printedKitchenOrders?.ContainsKey(orderId) ?? false) {
-                    PluginContext.Log.Info("####REMOVEprintedKitchenOrders " + orderId);
-                    terminal.printedKitchenOrders.Remove(orderId);
+                // Print checks change the same marks on other threads under the terminal's lock.
+                lock (terminal) {
+                    if (terminal.printedKitchenOrders?.ContainsKey(orderId) ?? false) {
+                        PluginContext.Log.Info("####REMOVEprintedKitchenOrders " + orderId);
+                        terminal.printedKitchenOrders.Remove(orderId);
+                    }
                 }
             }
         }
@@ -1790,9 +1809,12 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
         {
             try
             {
-                // in_progress marks orders being handled so that the timer callback skips them. A
-                // plain List is shared across thread-pool tasks here without a lock.
-                in_progress.Add(order.Id);
+                // in_progress marks orders being handled so that the timer callback skips them. The
+                // plain List is shared across thread-pool tasks, so it is changed under its lock.
+                lock (in_progress)
+                {
+                    in_progress.Add(order.Id);
+                }
                 PluginContext.Log.Info("Kitchen order changed handle: " + order.Number);
 
                 // Kitchen orders with no base order are never balanced. ClearHashForKitchenOrders
@@ -1858,7 +1880,10 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
             }
             finally
             {
-                in_progress.Remove(order.Id);
+                lock (in_progress)
+                {
+                    in_progress.Remove(order.Id);
+                }
             }
         }
 

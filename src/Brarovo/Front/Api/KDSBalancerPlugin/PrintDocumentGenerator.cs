@@ -273,13 +273,14 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin
 
         private static IEnumerable<XElement> GetItemPositions(IKitchenOrder order, IProductTagGroup sgTag)
         {
-            // Non-deleted product items are combined with separate modifiers as standalone lines,
-            // then grouped by the parent group's fast code and sorted by it.
+            // Non-deleted product items are combined with their separate modifiers as standalone
+            // lines, then grouped by the parent group's fast code and sorted by it.
             var productItemGroups = order.Items
                 .Where(i => !i.Deleted)
                 .OfType<IKitchenOrderProductItem>()
                 .Select(i => ToInternalProduct(i, sgTag))
                 .Concat(order.Items
+                    .Where(i => !i.Deleted)
                     .OfType<IKitchenOrderProductItem>()
                     .SelectMany(i => i.Modifiers.Where(m => !m.Deleted && m.IsSeparate && m.Product.Number != IgnoreModifierNumber))
                     .Select(ToInternalProduct))
