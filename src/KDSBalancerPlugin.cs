@@ -100,12 +100,16 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin
             RegisterExternalOperations();
 
             // Unhandled exceptions in the application domain are logged only; this handler does
-            // not stop or recover anything.
+            // not stop or recover anything. Dispose removes it again.
             AppDomain.CurrentDomain.UnhandledException += ProcessUnhandledException;
+            _subscriptions.Add(Disposable.Create(() => AppDomain.CurrentDomain.UnhandledException -= ProcessUnhandledException));
 
             // The background services are started without awaiting them. Only their faults are
             // acted on, and those are logged through HandleFaultedTask.
             StartBackgroundServices(provider);
+            // The container goes in last, so Dispose releases everything above before it disposes
+            // the singletons, which stops the background services.
+            _subscriptions.Add(provider);
             // This runs on the thread pool so the constructor does not wait for the remote
             // configuration fetch to be registered.
             Task.Run(() => _configurationManager.RegisterConfigurationFetchFromBraratroWebAsync(CancellationToken.None));
@@ -339,8 +343,9 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin
         }
 
         /// <summary>
-        /// Disposing the composite releases the event subscriptions, the menu buttons and the
-        /// external operations, because all of them were added to it.
+        /// Disposing the composite releases the event subscriptions, the menu buttons, the external
+        /// operations and the domain's exception handler, then disposes the container with its
+        /// singletons, because all of them were added to it.
         /// </summary>
         public void Dispose()
         {

@@ -4,6 +4,8 @@ using Brarovo.Front.Api.KdsBalancerPlugin.Models.Entities;
 using Brarovo.Front.Api.KdsBalancerPlugin.Services;
 using Brarovo.Front.Api.KdsBalancerPlugin.Services.BackgroundServices;
 using Brarovo.Front.Api.KdsBalancerPlugin.Services.Contracts;
+using Brarovo.Front.Api.KdsBalancerPlugin.Services.Metrics;
+using Brarovo.Front.Api.KdsBalancerPlugin.Services.Metrics.Contracts;
 using Brarovo.Front.Api.KdsBalancerPlugin.Services.Repositories;
 using Brarovo.Front.Api.StandIn;
 using Xunit;
@@ -21,6 +23,19 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             {
                 TestHost.WaitFor(() => Host.LogLines.Any(line => line.Contains($"\"MetricName\":\"{name}\"")), $"metric {name}");
             }
+        }
+
+        [Fact]
+        public void AMetricThatFailsIsTriedAgainOnlyAfterItsInterval()
+        {
+            TestHost.Reset();
+            var settings = new SettingsManager(PluginContext.Log).GetSettings();
+            using var publisher = new MetricPublisher(new PluginLogger(PluginContext.Log, settings), new IMetric[] { new FailingMetric() });
+
+            // A publisher that never pauses after the failure never returns from its start.
+            Assert.True(Task.Run(() => publisher.StartAsync(CancellationToken.None)).Wait(TimeSpan.FromSeconds(5)));
+            Thread.Sleep(500);
+            Assert.Single(Host.LogLines, line => line.Contains("Error while logging metric"));
         }
 
         [Fact]
@@ -53,6 +68,19 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             public int Cleared;
 
             public void ClearCache() => Interlocked.Increment(ref Cleared);
+        }
+
+        private sealed class FailingMetric : IGaugeMetric
+        {
+            public string Name => "failing";
+
+            public TimeSpan LogInterval => TimeSpan.FromHours(1);
+
+            public double Value => throw new InvalidOperationException("The counter is gone.");
+
+            public void SetValue(double value)
+            {
+            }
         }
 
         private sealed class FixedClock : TimeProvider

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Globalization;
 using System.Reflection;
 
 namespace Brarovo.Front.Api.KdsBalancerPlugin.Database.Helpers;
@@ -69,7 +70,8 @@ internal static class QueryHelpers<TEntity>
 
     private static string ConvertValueToString(object? value, Type propertyType)
     {
-        string? retVal = value?.ToString();
+        // Numbers are written with the invariant culture, so a decimal is 1.5 and not 1,5.
+        string? retVal = value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
         Type? underlyingType = Nullable.GetUnderlyingType(propertyType);
         if (underlyingType != null)
             propertyType = underlyingType;

@@ -103,7 +103,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Database.Helpers
             // Table and column names are spliced into SQL text, so callers must pass names already
             // quoted as needed, as DatabaseConstants does with double quotes.
             var columnInfos = await _connection.QueryAsync<TableColumnInfo>(
-                sql: $"PRAGMA table_info({tableName});");
+                sql: $"PRAGMA table_info({tableName});",
+                transaction: _transaction);
 
             var newColumns = columnInfos.Select(c => c.Name).ToHashSet();
             _tableColumnNamesCache[tableName] = newColumns;

@@ -104,7 +104,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Models.Balancer
             var groupsBySource = new Dictionary<string, List<QueueGroup>>(StringComparer.OrdinalIgnoreCase);
             foreach (var group in queueGroups)
             {
-                if (group.Sources == null)
+                if (group?.Sources == null)
                 {
                     continue;
                 }
@@ -135,16 +135,16 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Models.Balancer
 
             foreach (var group in queueGroups)
             {
-                if (group.Queues == null)
+                if (group?.Queues == null)
                 {
                     continue;
                 }
 
                 foreach (var queue in group.Queues)
                 {
-                    // Inactive queues and queues without a type are left out, so balancing never
-                    // picks them.
-                    if (!queue.IsActive || queue.TypeId == null)
+                    // Null entries, inactive queues and queues without a type are left out, so
+                    // balancing never picks them.
+                    if (queue == null || !queue.IsActive || queue.TypeId == null)
                     {
                         continue;
                     }
@@ -170,7 +170,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Models.Balancer
 
             foreach (var group in queueGroups)
             {
-                if (group.Queues == null)
+                if (group?.Queues == null)
                 {
                     continue;
                 }

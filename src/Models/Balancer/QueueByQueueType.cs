@@ -48,11 +48,10 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Models.Balancer
             }
 
             /// <summary>
-            /// Hashes by queue Id while Equals compares queue Code, and the type id is hashed
-            /// case-sensitively but compared ignoring case, so entries that Equals treats as equal
-            /// can still land in different buckets.
+            /// Hashes the type id ignoring case and the queue Code, the same parts Equals compares,
+            /// so entries that Equals treats as equal land in the same bucket.
             /// </summary>
-            public int GetHashCode(QueueByQueueType obj) => (unchecked(17 * 23) + obj.QueueTypeId.GetHashCode()) * 23 + obj.QueueData.Queue.Id.GetHashCode();
+            public int GetHashCode(QueueByQueueType obj) => (unchecked(17 * 23) + StringComparer.OrdinalIgnoreCase.GetHashCode(obj.QueueTypeId)) * 23 + obj.QueueData.Queue.Code.GetHashCode();
         }
     }
 }

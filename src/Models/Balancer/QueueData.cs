@@ -27,12 +27,11 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Models.Balancer
                 if (first == null || second == null)
                     return false;
 
-                // Ids are compared ignoring case, but GetHashCode hashes the raw Id, so ids
-                // differing only in case may not match in hashed collections.
+                // Ids are compared ignoring case, and GetHashCode hashes them the same way.
                 return string.Equals(first.Queue.Id, second.Queue.Id, StringComparison.OrdinalIgnoreCase);
             }
 
-            public int GetHashCode(QueueData obj) => unchecked(17 * 23) + obj.Queue.Id.GetHashCode();
+            public int GetHashCode(QueueData obj) => unchecked(17 * 23) + StringComparer.OrdinalIgnoreCase.GetHashCode(obj.Queue.Id);
         }
     }
 }

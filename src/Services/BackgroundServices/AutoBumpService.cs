@@ -62,13 +62,13 @@ internal sealed class AutoBumpService : BackgroundServiceBase
 
     public override async Task ExecuteAsync(CancellationToken cancellationToken)
     {
-        // Read once at start, so a later change to ClearingIntervalSec only takes effect after a
-        // restart.
-        TimeSpan delayInterval = TimeSpan.FromSeconds(_pluginSettings.ClearingIntervalSec);
         try
         {
             while (!cancellationToken.IsCancellationRequested)
             {
+                // Read on every pass, so a change through UpdateClearingInterval takes effect at
+                // the next wait.
+                TimeSpan delayInterval = TimeSpan.FromSeconds(_pluginSettings.ClearingIntervalSec);
                 await Task.Delay(delayInterval, cancellationToken);
                 // Stops the loop right after the delay ends, so no further pass runs once stopping
                 // has been requested.

@@ -7,7 +7,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services.BackgroundServices;
 internal abstract class BackgroundServiceBase : IDisposable
 {
     /// <summary>
-    /// Set by StartAsync; calling Start twice replaces both the task and the token source.
+    /// Set by StartAsync; calling Start twice stops the first job and replaces both the task and
+    /// the token source.
     /// </summary>
     private Task? executeTask;
     private CancellationTokenSource? stoppingCts;
@@ -20,6 +21,9 @@ internal abstract class BackgroundServiceBase : IDisposable
     /// </summary>
     public virtual Task StartAsync(CancellationToken cancellationToken = default)
     {
+        stoppingCts?.Cancel();
+        stoppingCts?.Dispose();
+
         // Store the task we're executing
         stoppingCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
@@ -45,8 +49,10 @@ internal abstract class BackgroundServiceBase : IDisposable
 
     public void Dispose()
     {
-        // Only signals the stop; it does not wait for ExecuteAsync to end.
+        // Only signals the stop; it does not wait for ExecuteAsync to end. Disposing the source
+        // also drops its registration on the caller's token.
         stoppingCts?.Cancel();
+        stoppingCts?.Dispose();
 
         DisposeInternal();
     }

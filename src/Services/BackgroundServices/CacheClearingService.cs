@@ -92,9 +92,8 @@ internal sealed class CacheClearingService : BackgroundServiceBase
                     return;
                 }
 
-                // Uses now from before the wait, so the figure is about one day short; with a 24
-                // hour wait it logs about 0.
-                int hoursWaited = _lastTimeTriggered == null ? 0 : (int)(now - _lastTimeTriggered.Value).TotalHours;
+                // Measured from the time after the wait, so a daily clearing logs about 24.
+                int hoursWaited = _lastTimeTriggered == null ? 0 : (int)(_timeProvider.GetLocalNow() - _lastTimeTriggered.Value).TotalHours;
 
                 _logger.Information(
                     $"[{nameof(CacheClearingService)}] Start cache clearing operation. " +

@@ -40,10 +40,11 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services.Metrics {
                             continue;
                         }
                         
-                        LogMetric(metric);
                         // The next run is counted from the pass start, not from the log write, so
-                        // lateness does not build up.
+                        // lateness does not build up; it is set before the write, so a metric that
+                        // throws also waits its interval.
                         _nextRunByMetric[metric] = now + metric.LogInterval;
+                        LogMetric(metric);
                     }
                     
                     // A cancelled delay throws, and the loop condition then ends the service.
@@ -53,8 +54,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services.Metrics {
                     //Service stopped normally. OperationCanceledException can be comes from Task.Delay
                 }
                 catch (Exception ex) {
-                    // A throwing metric is logged and the loop goes on, but the pass stops and
-                    // later metrics in the list wait for the next pass.
+                    // A throwing metric is logged and the loop goes on; the pass stops there and
+                    // the next pass, started at once, logs the later metrics that are still due.
                     _logger.Error(ex, "Error while logging metric");
                 }
             }

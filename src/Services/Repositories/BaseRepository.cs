@@ -40,10 +40,11 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services.Repositories
                     }
                     catch (Exception exception)
                     {
-                        // A failed update is rolled back and logged but not rethrown, so callers
-                        // cannot tell success from failure.
+                        // A failed update is rolled back, logged and rethrown, so callers do not
+                        // go on as if it were saved.
                         transaction.Rollback();
                         _logger.Error(exception, $"Database error when trying to update or add a record. {exception.Message}");
+                        throw;
                     }
                 }
             }
@@ -65,10 +66,10 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services.Repositories
                 }
                 catch (Exception exception)
                 {
+                    // A read error is logged and rethrown, so callers do not take it for a
+                    // missing record.
                     _logger.Error(exception, $"Database error when trying to get a record. {exception.Message}");
-                    // On any read error the caller gets default(TData), which is null for
-                    // reference types and zero for numbers.
-                    return default;
+                    throw;
                 }
             }
         }

@@ -92,6 +92,7 @@ internal sealed class HistoryRepository : BaseRepository, IHistoryRepository
                                                    WHERE TerminalCode = @TerminalCode
                                                ) oh
                                                WHERE oh.rn = 1
+                                               ORDER BY oh.Date DESC
                                                LIMIT @OrdersCount;
                                                """;
 
