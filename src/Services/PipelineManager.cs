@@ -48,6 +48,12 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
         /// </summary>
         private static readonly ConcurrentDictionary<Guid, BufferBlock<(EventContext, BumpContext)>> _queue = new();
 
+        /// <summary>
+        /// Guards creating, posting to and removing the per-order queues, so an event is never
+        /// posted to a queue that is being removed, and each queue is created and removed once.
+        /// </summary>
+        private static readonly object s_QueueLock = new();
+
         private readonly IPluginLogger _logger;
         private readonly ITerminalRouter _terminalRouter;
         private readonly IHistoryManager _historyManager;
@@ -134,9 +140,12 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 return;
             }
 
-            // GetOrAdd may call CreateNewOrderPipeline more than once under contention. Only one
-            // buffer is stored, but each call increments the queue counter.
-            _queue.GetOrAdd(orderId.Value, CreateNewOrderPipeline).Post(context);
+            // Under the lock GetOrAdd calls CreateNewOrderPipeline once per new queue, so the queue
+            // counter is incremented once for each queue stored.
+            lock (s_QueueLock)
+            {
+                _queue.GetOrAdd(orderId.Value, CreateNewOrderPipeline).Post(context);
+            }
         }
         
         private TransformBlock<(EventContext, BumpContext), (EventContext, BumpContext)> CreateBasePipeline()
@@ -371,7 +380,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
 
             // Exceptions are caught inside the action so one failed event never faults this
             // order's block. Later events of the same order still run.
-            var orderBlock = new ActionBlock<(EventContext EventContext, BumpContext BumpContext)>(async e =>
+            ActionBlock<(EventContext EventContext, BumpContext BumpContext)> orderBlock = null;
+            orderBlock = new ActionBlock<(EventContext EventContext, BumpContext BumpContext)>(async e =>
             {
                 try
                 {
@@ -381,19 +391,25 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                     await ProcessOrderEventAsync(e, logStringPrefix);
 
                     _logger.Information($"{logStringPrefix} Order processing was ended.");
-
-                    // A queue is removed only when nothing more waits in its buffer, so the next
-                    // event for this order builds a fresh queue. An event posted between this
-                    // check and TryRemove may land in a buffer that is then completed.
-                    if (entryBlock.Count == 0 && _queue.TryRemove(orderId, out var buffer))
-                    {
-                        _queuesCurrent?.Decrement();
-                        buffer.Complete();
-                    }
                 }
                 catch (Exception exception)
                 {
                     _logger.Error(exception, $"Order's [{orderId}] event processing was aborted with error.");
+                }
+                finally
+                {
+                    // A queue is removed, after a failed event too, only when nothing more waits in
+                    // its buffer or in this block's input, so the next event for this order builds
+                    // a fresh queue. Enqueue posts under the same lock, so no event lands in a
+                    // buffer that is then completed.
+                    lock (s_QueueLock)
+                    {
+                        if (entryBlock.Count == 0 && orderBlock.InputCount == 0 && _queue.TryRemove(orderId, out var buffer))
+                        {
+                            _queuesCurrent?.Decrement();
+                            buffer.Complete();
+                        }
+                    }
                 }
             }, s_OrderQueueOptions);
 
