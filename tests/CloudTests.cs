@@ -93,7 +93,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
         }
 
         [Fact]
-        public void SetBatchTerminalStatusAnswersAtOnceThenNotifiesAndRefusesAnUnknownCode()
+        public void SetBatchTerminalStatusAnswersAtOnceThenNotifiesAndRefusesAnUnknownCodeAndANullRequest()
         {
             using var plugin = TestHost.StartPlugin();
 
@@ -107,6 +107,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             Assert.Equal(new[] { false, true }, new[] { "BAR1", "BAR2" }.Select(TestHost.Cloud.IsTerminalActive));
             var refused = TestHost.Call("SetBatchTerminalStatus", "{\"disableTerminals\":[\"NONE\"],\"enableTerminals\":[\"BAR1\"]}");
             Assert.Equal(("Fail", "Terminal with code [NONE] is not found."), ((string)refused["status"], (string)refused["error"]["details"]));
+            Assert.Equal("Fail", (string)TestHost.Call("SetBatchTerminalStatus", "null")["status"]);
         }
 
         [Fact]

@@ -188,8 +188,9 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             // One semaphore per terminal code, created on first use and never removed until
             // Dispose. The key is exact-case even though the config lookup below is
             // case-insensitive. GetOrAdd may build a spare semaphore that loses the race and is
-            // never disposed.
-            var queue = _terminalUpdateQueue.GetOrAdd(request.TerminalCode, new SemaphoreSlim(1, 1));
+            // never disposed. A request without a code waits on the empty key and is answered as
+            // not found.
+            var queue = _terminalUpdateQueue.GetOrAdd(request.TerminalCode ?? string.Empty, new SemaphoreSlim(1, 1));
 
             // Waits at most 5 seconds, then answers with an error instead of queueing behind a
             // slow braratroWeb call.
@@ -299,7 +300,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             try
             {
                 // Any deserialize error is reported with its message. A payload of "null"
-                // deserializes without throwing and gives a null request.
+                // deserializes without throwing and gives a null request, which the check below
+                // answers as a missing list.
                 request = JsonConvert.DeserializeObject<SetBatchTerminalStatusRequest>(context.PayloadJson);
             }
             catch (Exception e)
@@ -312,7 +314,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
 
             // Both lists must be non-empty, so a batch always disables at least one terminal and
             // enables at least one.
-            if (request.DisableTerminals == null || request.DisableTerminals.Count == 0)
+            if (request?.DisableTerminals == null || request.DisableTerminals.Count == 0)
             {
                 _logger.Warning("DisableTerminals field is null or empty.");
                 var failWithEmptyDisableResponse = SetBatchTerminalStatusResponse
@@ -421,7 +423,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 {
                     // The saved states go to disk before any terminal is touched. If the process
                     // dies mid-batch, EmergencySetBatchTerminalStatus can restore them from this
-                    // file. The file is deleted only after a run that threw nothing.
+                    // file. The file is deleted once the run, or the rollback after it threw,
+                    // completes.
                     File.WriteAllText(_setBatchTerminalOriginalStatusesFilePath, SerializeResponse(originalTerminalStatuses));
                     var requiredChanges = new Dictionary<string, bool>();
                     foreach (var disableTerminal in request.DisableTerminals)
@@ -523,6 +526,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                     // The rollback sets every code back to its state captured before the
                     // background run started. Codes already in that state are skipped.
                     ProcessTerminalStatusChanges(originalTerminalStatuses);
+                    File.Delete(_setBatchTerminalOriginalStatusesFilePath);
                 }
                 else
                 {
@@ -716,7 +720,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 return;
             }
 
-            if (!terminal.ChangeQueueStatus)
+            // A terminal without an orders predicate shows no queues to switch.
+            if (!terminal.ChangeQueueStatus || terminal.OrdersPredicate == null)
             {
                 return;
             }
@@ -855,7 +860,13 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 _configLock.EnterReadLock();
                 try
                 {
-                    _terminals.TryGetValue(terminalCode, out var terminal);
+                    // A request without a code finds no terminal.
+                    Terminal terminal = null;
+                    if (terminalCode != null)
+                    {
+                        _terminals.TryGetValue(terminalCode, out terminal);
+                    }
+
                     return terminal;
                 }
                 finally
