@@ -88,9 +88,9 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
         /// <inheritdoc />
         public void Dispose()
         {
-            // Disposes only the settings manager. The ConfigurationChanged handler stays attached,
-            // so a configuration change after disposal still reaches UpdateSettings on the
-            // disposed manager.
+            // The handler is unsubscribed before the settings manager is disposed, so a
+            // configuration change after disposal does not reach UpdateSettings on it.
+            _configurationManager.ConfigurationChanged -= OnConfigurationChanged;
             _settings?.Dispose();
         }
 
@@ -163,22 +163,22 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             var updatedItems = terminalRouting.ItemRouting
                 .Select(item => new OrderItemUpdate(item.Id, item.NextItemStatus, terminalRouting.TerminalCode))
                 .ToArray();
-            // The bump context carries the planned statuses before they are applied. It keeps them
-            // even if applying them fails below.
+            // The bump context carries the planned statuses before they are applied.
             bumpContext.Update(terminalRouting.NextOrderStatus, updatedItems);
             try
             {
-                // Items are changed before the order. Both helpers catch their own API errors and
-                // only log them, so this catch handles only failures they do not catch.
+                // Items are changed before the order. ChangeItemsStatus catches its own API errors
+                // and only logs them; a failed order status change reaches this catch.
                 ChangeItemsStatus(eventContext.KitchenOrder, updatedItems, logPrefix);
                 ChangeOrderStatus(eventContext.KitchenOrder, terminalRouting, logPrefix);
             }
             catch (Exception exc)
             {
                 _logger.Error($"{logPrefix} Error trying to update order and items status: {exc.Message}.");
-                // On an unhandled failure, routing is not cleared, so a repeated bump for the same
+                // The failure goes on to the pipeline, which aborts the event, so routing is not
+                // cleared and the planned statuses are not saved; a repeated bump for the same
                 // terminal tries the same updates again.
-                return (eventContext, bumpContext);
+                throw;
             };
 
             _logger.Information($"{logPrefix} Order and order's items statuses were updated.");
@@ -405,7 +405,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             catch (Exception exc)
             {
                 _logger.Error(exc, $"{logPrefix} Error while updating order's status.");
-                return;
+                throw;
             }
 
             _logger.Information($"{logPrefix} Order status was successfully updated.");
