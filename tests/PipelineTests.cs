@@ -185,6 +185,20 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             Assert.Equal(101, (int)WaitForData(AddOrder(2, Hot), d => true)["queue"]["queue_code"]);
         }
 
+        [Fact]
+        public void ARemovedOrderReleasesItsQueuesAfterTheSettingsDroppedOneOfThem()
+        {
+            using var plugin = Start();
+            var removed = AddOrder(1, Hot, Bar);
+            WaitForData(removed, d => true);
+            // Bar queue 201 leaves the settings.
+            PushSecondHallGrill(push => ((JArray)push["data"]["queueGroups"][0]["queues"]).RemoveAt(1));
+            Host.RemoveOrder(removed.Order.Id);
+            TestHost.WaitFor(() => Host.LogLines.Any(line => line.Contains("[ClearClosedOrderBalanceData")), "the removal");
+
+            Assert.Equal(101, (int)WaitForData(AddOrder(2, Hot), d => true)["queue"]["queue_code"]);
+        }
+
         private static KDSBalancerPlugin Start()
         {
             var plugin = TestHost.StartPlugin();
@@ -192,7 +206,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             return plugin;
         }
 
-        private static void PushSecondHallGrill()
+        private static void PushSecondHallGrill(Action<JObject> change = null)
         {
             var push = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "kds-config.json")));
             var queues = (JArray)push["data"]["queueGroups"][0]["queues"];
@@ -206,6 +220,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             terminal["code"] = "GRILL3";
             terminal["ordersPredicate"]["showQueueCodes"] = new JArray(103);
             terminals.Add(terminal);
+            change?.Invoke(push);
             // The plug-in registers its cloud operations in the background.
             TestHost.WaitFor(() => TestHost.TryCallCloud("UpdateKdsConfig", push.ToString()), "the configuration push");
         }

@@ -50,14 +50,14 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
 			QueueLoadByQueueCodeMap = new ConcurrentDictionary<int, int>();
 			BalanceResultByKitchenOrderIdMap = new ConcurrentDictionary<Guid, IBalanceResult>();
 
+			// The settings and the load map are built under the write lock, and the handler is
+			// subscribed under it too, so a concurrent settings change has to wait for this
+			// block.
+			_configLock.EnterWriteLock();
 			_configurationManager.ConfigurationChanged += OnConfigurationChanged;
 
 			var configuration = configurationManager.GetConfiguration();
 
-			// The settings and the load map are built under the write lock. The handler is already
-			// subscribed at this point, so a concurrent settings change has to wait for this
-			// block.
-			_configLock.EnterWriteLock();
 			try
 			{
 				BalanceInfo = BalanceData.Create(configuration);
@@ -267,9 +267,10 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
 			var orderId = eventContext.KitchenOrder.Id;
 			var correlationId = eventContext.CorrelationId;
 
-			// Only the in-memory cache is consulted here, not the repository. An order that was
-			// dropped by ClearCache or by a queue removal is reported as not found and skipped.
-			if (!BalanceResultByKitchenOrderIdMap.TryGetValue(orderId, out var previousBalanceResult))
+			// The cache is consulted first, then the repository, so an order that was dropped by
+			// ClearCache or by a queue removal still releases its queue load.
+			var previousBalanceResult = GetPreviousBalanceResult(orderId);
+			if (previousBalanceResult == null)
 			{
 				LogFormatted("Не найден заказ!", nameof(ClearClosedOrderBalanceData), correlationId, orderId, LogLevel.Error);
 				return;
