@@ -199,6 +199,18 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             Assert.Equal(101, (int)WaitForData(AddOrder(2, Hot), d => true)["queue"]["queue_code"]);
         }
 
+        [Fact]
+        public void AnOrderWithAnItemNoQueueTakesIsStillPublishedWhenItChanges()
+        {
+            using var plugin = Start();
+            var order = AddOrder(1, Bar, Guid.NewGuid());
+            WaitForData(order, d => true);
+            order.Order.ProcessedPaymentsSum = order.Order.ResultSum;
+            Host.AddOrUpdateOrder(order.Order, order.Kitchen);
+
+            WaitForData(order, d => (bool)d["paid"]);
+        }
+
         private static KDSBalancerPlugin Start()
         {
             var plugin = TestHost.StartPlugin();

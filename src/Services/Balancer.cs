@@ -257,7 +257,11 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
 						correlationId,
 						balanceDataSnapshot);
 
-					return previousBalanceResult.Merge(rebalanceResult);
+					// New items that fit no queue leave the previous choices as they are, as if
+					// there were no new items.
+					return rebalanceResult == null
+						? UpdateOrderBalanceState(orderContext, previousBalanceResult, correlationId)
+						: previousBalanceResult.Merge(rebalanceResult);
 				}
 			}
 		}
