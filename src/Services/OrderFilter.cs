@@ -294,13 +294,14 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
 
         private bool HasAnyAddedItem(IKitchenOrder kitchenOrder, Order orderData, DateTime lastPrintTime, string logPrefix)
         {
+            var cachedPrintTime = lastPrintTime;
             var itemsToCheck = kitchenOrder.Items
                 .OfType<IKitchenOrderProductItem>()
-                .Where(i => i.PrintTime > lastPrintTime);
+                .Where(i => i.PrintTime > cachedPrintTime);
             var hasAddedItem = false;
             // Raising lastPrintTime inside the loop changes nothing in which items are checked,
-            // because the Where filter above captured the original value and runs lazily against
-            // it. It only carries the newest print time seen so far to the cache write below.
+            // because the Where filter above runs lazily against its own copy, cachedPrintTime.
+            // It only carries the newest print time seen so far to the cache write below.
             foreach (var item in itemsToCheck)
             {
                 if (lastPrintTime < item.PrintTime)
