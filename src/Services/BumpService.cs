@@ -239,7 +239,8 @@ internal sealed class BumpService: IBumpService
 
     public void BumpOrdersFromTerminal((IViewManager ViewManager, IReceiptPrinter ReceiptPrinter) ctx)
     {
-        var targetTerminals = _pluginConfiguration.GetConfiguration().Terminals.ToArray();
+        // Terminals may be null, as in ProcessRequest; the chooser is then empty.
+        var targetTerminals = _pluginConfiguration.GetConfiguration().Terminals?.ToArray() ?? [];
         var index = ctx.ViewManager.ShowChooserPopup("Выберите терминал",
             targetTerminals.Select(i => i.Name).ToArray());
         // A negative index means the chooser was closed without a choice.

@@ -103,7 +103,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
 
             // Removal happens after untracked items are recorded, so the final event still writes
             // init rows for late items; the bump below then records into a fresh tracked-items
-            // entry that is not removed again.
+            // entry that is removed again once its rows are saved.
             if (eventContext.IsFinalOrderProcessing)
             {
                 // Clear cache for prepared order.
@@ -167,7 +167,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 }
 
                 // GetOrAdd is needed because the cache may be missing, for example when a restore
-                // found no item rows or after the final event removed it.
+                // found no item rows or after the final event removed it (it is removed again
+                // below).
                 var trackedItems = _orderTrackedItems.GetOrAdd(orderContext.KitchenOrderId, _ => new ConcurrentDictionary<Guid, TrackedItemState>());
 
                 // Filter out updates that this terminal already recorded:
@@ -192,9 +193,14 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 var itemsHistory = new List<OrderItemHistory>(actualItemUpdates.Length);
                 foreach (var updateInfo in actualItemUpdates)
                 {
-                    // UpdatedStatus can be null; the item then keeps its last tracked status, or
-                    // the enum default if the item was never tracked, so the row repeats a known
-                    // state for this terminal rather than recording a change.
+                    // UpdatedStatus can be null; the item then keeps its last tracked status, so
+                    // the row repeats a known state for this terminal rather than recording a
+                    // change. An item never tracked has no known status and gets no row.
+                    if (!updateInfo.UpdatedStatus.HasValue && !trackedItems.ContainsKey(updateInfo.ItemId))
+                    {
+                        continue;
+                    }
+
                     var updatedStatus = updateInfo.UpdatedStatus
                         ?? (trackedItems.TryGetValue(updateInfo.ItemId, out var tracked)
                                  ? tracked.Status
@@ -212,6 +218,10 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 }
 
                 SaveOrderItemsHistory(orderContext.KitchenOrderId, itemsHistory.ToArray());
+                if (eventContext.IsFinalOrderProcessing)
+                {
+                    _orderTrackedItems.TryRemove(orderContext.KitchenOrderId, out _);
+                }
             }
 
             return (eventContext, bumpContext, orderContext, queueContext, routingContext);

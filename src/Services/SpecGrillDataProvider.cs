@@ -158,10 +158,9 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                     var zeroAmountModifierAmount = decimal.Zero;
                     var productId1 = i.Product.Id;
                     var name = i.Product.Name;
-                    // Zero-amount modifiers carry no per-unit amount, so here the default is
-                    // scaled by the parent amount instead. Note that this runs in the opposite
-                    // direction from the division used for regular modifiers.
-                    var defaultAmount = (decimal)availableModifierGroups.SelectMany(mg => mg.Items).First(m => m.Product.Equals(i.Product)).DefaultAmount * (i.AmountIndependentOfParentAmount ? decimal.One : orderProductItem.Amount);
+                    // Zero-amount modifiers carry no amount, so the default is taken per unit, as
+                    // for regular modifiers.
+                    var defaultAmount = (decimal)availableModifierGroups.SelectMany(mg => mg.Items).First(m => m.Product.Equals(i.Product)).DefaultAmount;
                     var smartGrill = i.Product.ProductTags?.Any(t => t.Group.Equals(sgTag) && t.Value == "Enabled") == true;
                     return new OrderProductItemModifier(orderModifierItemId, zeroAmountModifierAmount, productId1, name, defaultAmount, smartGrill, false);
                 })).ToList() ?? new List<OrderProductItemModifier>();
