@@ -211,6 +211,20 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             WaitForData(order, d => (bool)d["paid"]);
         }
 
+        [Fact]
+        public void NullEntriesInPushedQueueGroupsAreLeftOut()
+        {
+            using var plugin = TestHost.StartPlugin();
+            PushSecondHallGrill(push =>
+            {
+                ((JArray)push["data"]["queueGroups"]).Insert(0, JValue.CreateNull());
+                ((JArray)push["data"]["queueGroups"][1]["queues"]).Insert(0, JValue.CreateNull());
+            });
+
+            WaitForData(AddOrder(1, Hot, Bar), d => true);
+            Assert.False((bool)TestHost.Call("ChangeTerminalStatus", "{\"code\":\"GRILL1\",\"active\":false}")["error"]);
+        }
+
         private static KDSBalancerPlugin Start()
         {
             var plugin = TestHost.StartPlugin();
