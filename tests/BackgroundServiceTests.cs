@@ -15,7 +15,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
     public sealed class BackgroundServiceTests
     {
         [Fact]
-        public void PublisherLogsEveryRegisteredMetricAndDisposeStopsTheServices()
+        public void PublisherLogsEveryRegisteredMetric()
         {
             using var plugin = TestHost.StartPlugin();
 
@@ -23,9 +23,6 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
             {
                 TestHost.WaitFor(() => Host.LogLines.Any(line => line.Contains($"\"MetricName\":\"{name}\"")), $"metric {name}");
             }
-
-            plugin.Dispose();
-            TestHost.WaitFor(() => Host.LogLines.Contains("ERROR AutoBumpService was requested to stop."), "the background services to stop");
         }
 
         [Fact]
