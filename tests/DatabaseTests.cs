@@ -70,7 +70,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Tests
         {
             var dataDirectory = TestHost.Reset();
             var settings = new SettingsManager(PluginContext.Log).GetSettings();
-            var dbContext = new DbContext($"Data Source={Path.Combine(dataDirectory, "Application.db")}", Logger(), settings);
+            var dbContext = new DbContext($"Data Source={Path.Combine(dataDirectory, "Application.db")}", new PluginLogger(PluginContext.Log, settings), settings);
             await dbContext.InitSchemaAsync();
             return dbContext;
         }

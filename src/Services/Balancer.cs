@@ -576,11 +576,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
 		{
 			var removedQueueCodes = new List<int>();
 
-			// Null groups, queue lists and queues are left out, as in BalanceData.
 			var actualQueueCodes = pluginConfiguration.QueueGroups
-				.Where(qg => qg?.Queues != null)
 				.SelectMany(qg => qg.Queues)
-				.Where(q => q != null)
 				.Select(q => q.Code)
 				.ToHashSet();
 

@@ -326,7 +326,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 return null;
             }
 
-            return queueGroup.Queues?.FirstOrDefault(q => q?.Code == queue.QueueData.Queue.Code)?.Name;
+            return queueGroup.Queues?.FirstOrDefault(q => q.Code == queue.QueueData.Queue.Code)?.Name;
         }
 
         private void OnConfigurationChanged(object sender, ConfigurationChangedEventArgs e)

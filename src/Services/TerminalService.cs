@@ -643,9 +643,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             // Queue codes are grouped exactly, and on duplicates only the first queue gets its
             // flag set.
             var affectedQueuesDict = pluginConfiguration.QueueGroups
-                .Where(g => g?.Queues != null)
                 .SelectMany(g => g.Queues)
-                .Where(q => q != null)
                 .GroupBy(q => q.Code)
                 .ToDictionary(g => g.Key, g => g.First());
 
@@ -951,9 +949,9 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 // For each queue, this keeps the codes of the terminals whose predicate lists it.
                 // On duplicate queue codes across groups, the last queue wins and its terminal set
                 // is rebuilt.
-                foreach (var queueGroup in configuration.QueueGroups.Where(g => g?.Queues != null))
+                foreach (var queueGroup in configuration.QueueGroups)
                 {
-                    foreach (var queue in queueGroup.Queues.Where(q => q != null))
+                    foreach (var queue in queueGroup.Queues)
                     {
                         queues[queue.Code] = queue;
                         queueRelatedTerminalCodes[queue.Code] = new HashSet<string>();

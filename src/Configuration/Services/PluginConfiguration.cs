@@ -22,7 +22,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Configuration.Services
             List<QueueType> queueTypes,
             List<Terminal> terminals)
         {
-            QueueGroups = queueGroups;
+            QueueGroups = WithoutNullEntries(queueGroups);
             QueueTypes = queueTypes;
             Terminals = terminals;
         }
@@ -64,13 +64,28 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Configuration.Services
             List<Terminal> terminals,
             List<QueueType> queueTypes = null)
         {
-            this.QueueGroups = queueGroups;
+            this.QueueGroups = WithoutNullEntries(queueGroups);
             this.Terminals = terminals;
 
             if (queueTypes != null)
             {
                 this.QueueTypes = queueTypes;
             }
+        }
+
+        /// <summary>
+        /// Removes null groups and null queues from the lists themselves and gives a group without
+        /// a queue list an empty one, so no reader of the configuration meets a null there.
+        /// </summary>
+        private static List<QueueGroup> WithoutNullEntries(List<QueueGroup> queueGroups)
+        {
+            queueGroups?.RemoveAll(group => group == null);
+            queueGroups?.ForEach(group =>
+            {
+                group.Queues ??= new List<Queue>();
+                group.Queues.RemoveAll(queue => queue == null);
+            });
+            return queueGroups;
         }
     }
 }

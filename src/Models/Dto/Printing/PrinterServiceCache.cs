@@ -98,8 +98,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Models.Dto.Printing
                 .Terminals
                 .ToDictionary(t => t, t => t.OrdersPredicate.ShowQueueCodes.FirstOrDefault());
 
-            // Duplicate queue group codes throw; null groups are left out.
-            QueueGroupByCode = pluginConfiguration.QueueGroups.Where(qg => qg != null).ToDictionary(qg => qg.Code, qg => qg);
+            // Duplicate queue group codes throw.
+            QueueGroupByCode = pluginConfiguration.QueueGroups.ToDictionary(qg => qg.Code, qg => qg);
 
             // The mode is matched exactly and case-sensitively. Only EXPO terminals that print
             // pick lists are kept.
