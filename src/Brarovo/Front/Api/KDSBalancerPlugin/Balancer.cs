@@ -136,8 +136,8 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin
                 {
                     return;
                 }
-                var productTagGroup = PluginContext.Operations.GetProductTagGroups().SingleOrDefault(ptg => ptg.Name == "SmartGrill");
-                var productTagGroup1 = PluginContext.Operations.GetProductTagGroups().SingleOrDefault(ptg => ptg.Name == "PrintGrillSlip");
+                var smartGrillTagGroup = PluginContext.Operations.GetProductTagGroups().SingleOrDefault(ptg => ptg.Name == "SmartGrill");
+                var printGrillSlipTagGroup = PluginContext.Operations.GetProductTagGroups().SingleOrDefault(ptg => ptg.Name == "PrintGrillSlip");
                 if (terminal.printingStatus == 0)
                 {
                     return;
@@ -163,7 +163,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin
                     // Новая печать
                     if (Settings.Default.UseReceiptTemplate)
                     {
-                        var markup = PrintDocumentGenerator.GeneratePickListDocument(kitchenOrder, productTagGroup, queueName);
+                        var markup = PrintDocumentGenerator.GeneratePickListDocument(kitchenOrder, smartGrillTagGroup, queueName);
                         PluginContext.Log.Info($"Printing pick list on terminal {terminal.code} for order {kitchenOrder.Number}: " + JsonConvert.SerializeObject(markup));
                         PluginContext.Operations.Print(printer, new Document
                         {
@@ -173,7 +173,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin
                     else
                     {
                         // Старая печать
-                        var document = PrintDocumentGenerator.GeneratePickListDocumentOld(kitchenOrder, productTagGroup, queueName);
+                        var document = PrintDocumentGenerator.GeneratePickListDocumentOld(kitchenOrder, smartGrillTagGroup, queueName);
                         PluginContext.Log.Info($"Printing pick list on terminal {terminal.code} for order {kitchenOrder.Number}: " + JsonConvert.SerializeObject(document));
                         PluginContext.Operations.Print(printer, document);
                     }
@@ -188,7 +188,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin
                     if (Settings.Default.UseReceiptTemplate)
                     {
                         foreach (var (markup, dish, count) in PrintDocumentGenerator.GenerateSpecGrillDocument(kitchenOrder,
-                                            productTagGroup, productTagGroup1, cashTmpNumber, queueName,
+                                            smartGrillTagGroup, printGrillSlipTagGroup, cashTmpNumber, queueName,
                                             terminal, id))
                         {
                             PluginContext.Log.Info("Printing spec grill: " + JsonConvert.SerializeObject(dish, new JsonSerializerSettings()
@@ -209,7 +209,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin
                     {
                         // Старая печать
                         foreach (var (markup, dish, count) in PrintDocumentGenerator.GenerateSpecGrillDocumentOld(kitchenOrder,
-                            productTagGroup, productTagGroup1, cashTmpNumber, queueName))
+                            smartGrillTagGroup, printGrillSlipTagGroup, cashTmpNumber, queueName))
                         {
                             // Only the dish being checked is printed. Deleted dishes are printed
                             // once and then remembered, so they are not printed again.
@@ -395,7 +395,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin
                 queue = kitchenOrderAdditionalData.FirstOrDefault()
             };
 
-            var kitchenOrderData2 = new KitcheOrderStateData()
+            var kitchenOrderStateData = new KitcheOrderStateData()
             {
                 states = new List<StateHistory>
                 {
@@ -420,9 +420,9 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin
                 }).ToList()
             };
 
-            PluginContext.Log.Info("SetInitialStates " + JsonConvert.SerializeObject(kitchenOrderData2));
+            PluginContext.Log.Info("SetInitialStates " + JsonConvert.SerializeObject(kitchenOrderStateData));
 
-            PluginContext.Operations.AddOrUpdateKitchenOrderExternalData(PluginContext.Operations.GetKitchenOrderById(id), "Brarovo.Front.Api.KDSBalancePlugin.States", new ExternalDataItem(JsonConvert.SerializeObject(kitchenOrderData2), true));
+            PluginContext.Operations.AddOrUpdateKitchenOrderExternalData(PluginContext.Operations.GetKitchenOrderById(id), "Brarovo.Front.Api.KDSBalancePlugin.States", new ExternalDataItem(JsonConvert.SerializeObject(kitchenOrderStateData), true));
 
             return kitchenOrderData;
         }
@@ -611,21 +611,21 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin
         OrderStatus status, string index = null, KitchenOrderData kitchenOrderData = null)
         {
             PluginContext.Log.Info("UpdateKitchenOrderData");
-            var kitchenOrderItemData = kitchenOrderData ?? GetKitchenOrderData(id);
-            var before_changes = JsonConvert.SerializeObject(kitchenOrderItemData, new JsonSerializerSettings { Formatting = Formatting.Indented, ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
-            kitchenOrderItemData.actions = kVSActions;
-            kitchenOrderItemData.items = kitchenOrderItemDatas;
+            var orderData = kitchenOrderData ?? GetKitchenOrderData(id);
+            var before_changes = JsonConvert.SerializeObject(orderData, new JsonSerializerSettings { Formatting = Formatting.Indented, ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
+            orderData.actions = kVSActions;
+            orderData.items = kitchenOrderItemDatas;
             // The deleted and paid flags are derived from the status alone. Closed is the only
             // status that counts as paid.
-            kitchenOrderItemData.deleted = status == OrderStatus.Deleted;
-            kitchenOrderItemData.paid = status == OrderStatus.Closed;
-            kitchenOrderItemData.order_state = status;
+            orderData.deleted = status == OrderStatus.Deleted;
+            orderData.paid = status == OrderStatus.Closed;
+            orderData.order_state = status;
 
-            var after_changes = JsonConvert.SerializeObject(kitchenOrderItemData, new JsonSerializerSettings { Formatting = Formatting.Indented, ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
+            var after_changes = JsonConvert.SerializeObject(orderData, new JsonSerializerSettings { Formatting = Formatting.Indented, ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
             var kitchenOrder = PluginContext.Operations.GetKitchenOrderById(id);
-            if (after_changes != before_changes || string.IsNullOrEmpty(kitchenOrderItemData.hash))
+            if (after_changes != before_changes || string.IsNullOrEmpty(orderData.hash))
             {
-                foreach (var item in kitchenOrderItemData.items)
+                foreach (var item in orderData.items)
                 {
                     if (item.actions.Count == 0)
                     {
@@ -636,21 +636,21 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin
                 PluginContext.Log.Info(index != null ? index + ":" : $"Update external data (order number {kitchenOrder.Number}): " + after_changes);
                 // The hash is computed before the write, so the stored JSON carries it, and a
                 // non-empty hash suppresses later writes when nothing changed.
-                kitchenOrderItemData.hash = KDSBalancerPlugin.CreateMD5(JsonConvert.SerializeObject(KDSBalancerPlugin.GetDataForHash(kitchenOrder, kitchenOrderItemData, PluginContext.Operations.TryGetOrderById(kitchenOrder.BaseOrderId)), new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }));
+                orderData.hash = KDSBalancerPlugin.CreateMD5(JsonConvert.SerializeObject(KDSBalancerPlugin.GetDataForHash(kitchenOrder, orderData, PluginContext.Operations.TryGetOrderById(kitchenOrder.BaseOrderId)), new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }));
                 // Printing runs off the calling thread, so printer delays do not hold up the data
                 // update. It reads the same data object that is stored right after.
                 Task.Run(() =>
                 {
-                    CheckPrinting(id, kitchenOrderItemData);
+                    CheckPrinting(id, orderData);
                 });
-                NotifyKvs(PluginContext.Operations.GetKitchenOrderById(id), new ExternalDataItem(JsonConvert.SerializeObject(kitchenOrderItemData), true), kitchenOrderItemData);
+                NotifyKvs(PluginContext.Operations.GetKitchenOrderById(id), new ExternalDataItem(JsonConvert.SerializeObject(orderData), true), orderData);
             }
             else
             {
                 PluginContext.Log.Info("Data not changed");
             }
 
-            return kitchenOrderItemData;
+            return orderData;
         }
         public static void NotifyKvs(IKitchenOrder kitchenOrder, ExternalDataItem externalDataItem, KitchenOrderData data)
         {
