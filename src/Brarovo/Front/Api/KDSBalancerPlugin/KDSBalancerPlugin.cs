@@ -36,7 +36,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
         /// </summary>
         public void Dispose() {
             timer?.Dispose();
-            timer2?.Dispose();
+            clearTimer?.Dispose();
             AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
             var config_path = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "config.json");
             if (Config.Instance != null) {
@@ -75,7 +75,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
         private List<Guid> kitchen_order_changed = new List<Guid>();
         long request_counter = 0;
         private Timer timer;
-        private Timer timer2;
+        private Timer clearTimer;
         public static ConcurrentDictionary<Guid, Tuple<IKitchenOrder, KitchenOrderData>> kitchenOrdersCache =
             new ConcurrentDictionary<Guid, Tuple<IKitchenOrder, KitchenOrderData>>();
 
@@ -182,7 +182,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
 
             // Every 30 seconds stale orders are swept: printed-order marks are dropped and orders
             // shown longer than clearTimeout are cleared.
-            timer2 = new Timer(this.callback_clear, null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
+            clearTimer = new Timer(this.callback_clear, null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
 
             PluginContext.Notifications.CashChequePrinting.Subscribe(CashChequePrinting);
         }
@@ -507,7 +507,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
             }
         }
 
-            void CurrenState((IViewManager, IReceiptPrinter) ctx1) {
+        void CurrenState((IViewManager, IReceiptPrinter) context) {
 
             var orders = PluginContext.Operations.GetKitchenOrders()
                 .Select(a => (order: a, data: PluginContext.Operations.TryGetKitchenOrderExternalDataByKey(a, "Brarovo.Front.Api.KDSBalancePlugin.Data")))
@@ -960,11 +960,11 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
                 // status, cast back to the enum when the call is made.
                 var items = new Dictionary<int, (List<IKitchenOrderCookingItem>, List<IKitchenOrderModifierItem>)>();
                 foreach (var item in Data.items) {
-                    var action1 = item.actions.FirstOrDefault(a => a.terminalCode == request.terminal);
-                    if (action1 != null) {
-                        if (action1.accessLevel.bumpToStatusCode != null) {
+                    var itemAction = item.actions.FirstOrDefault(a => a.terminalCode == request.terminal);
+                    if (itemAction != null) {
+                        if (itemAction.accessLevel.bumpToStatusCode != null) {
                             can_bump = true;
-                            ChangeItemStatus(request.orderId, item.id, action1.accessLevel.bumpToStatusCode.Value, request.terminal, Data, StateData, o, ref items);
+                            ChangeItemStatus(request.orderId, item.id, itemAction.accessLevel.bumpToStatusCode.Value, request.terminal, Data, StateData, o, ref items);
                         } else {
                             // An item action with no target status only records history with the
                             // item's current status (-1 means "keep the current one"), and the
@@ -972,7 +972,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
                             ChangeItemStatus(request.orderId, item.id, -1, request.terminal, Data, StateData, o, ref items, only_state: true);
                         }
 
-                        item.actions.Remove(action1);
+                        item.actions.Remove(itemAction);
                     }
                 }
 
