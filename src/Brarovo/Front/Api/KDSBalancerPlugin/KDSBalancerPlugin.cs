@@ -590,7 +590,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
                                         PluginContext.Operations.ChangeKitchenOrderItemsProcessingStatus(
                                             PluginContext.Operations.GetKitchenOrderById(order.Id),
                                             new List<IKitchenOrderCookingItem> { },
-                                            new List<IKitchenOrderModifierItem> { (IKitchenOrderModifierItem)mod },
+                                            new List<IKitchenOrderModifierItem> { mod },
                                             KitchenOrderItemProcessingStatus.Served);
                                     }
                                 }
@@ -1353,7 +1353,7 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin {
                                         PluginContext.Operations.ChangeKitchenOrderItemsProcessingStatus(
                                             PluginContext.Operations.GetKitchenOrderById(order.Id),
                                             new List<IKitchenOrderCookingItem> { },
-                                            new List<IKitchenOrderModifierItem> { (IKitchenOrderModifierItem)mod },
+                                            new List<IKitchenOrderModifierItem> { mod },
                                             KitchenOrderItemProcessingStatus.Served);
                                     }
                                 }
