@@ -405,64 +405,64 @@ namespace Brarovo.Front.Api.KDSBalancerPlugin
         {
             foreach (var amodifier in grp.Where(a=>a.Name!=null))
             {
-                var __gillAvailAll = amodifier.SmartGrill;
+                var isSmartGrill = amodifier.SmartGrill;
                 // A default modifier set to zero prints "БЕЗ", except inside a compressed slip for
                 // a smart-grill modifier, where the missing ingredient is implied by the ТОЛЬКО
                 // line or the БЕЗ ЗАПРАВКИ footer instead.
-                var __needRemoveDefaultSmart = amodifier.DefaultAmount > 0 && amodifier.Amount == 0 && (!compressed || !__gillAvailAll);
+                var needRemoveDefaultSmart = amodifier.DefaultAmount > 0 && amodifier.Amount == 0 && (!compressed || !isSmartGrill);
                 // Amount and DefaultAmount are compared per dish unit on the grill path; for
                 // example default 3 and amount 1 gives a gap of 2, printed as "Убрать 2".
-                var __needPartialRemoveDefaultSmart = amodifier.Amount > 0 && amodifier.Amount < amodifier.DefaultAmount && (amodifier.DefaultAmount - amodifier.Amount)>1;
+                var needPartialRemoveDefaultSmart = amodifier.Amount > 0 && amodifier.Amount < amodifier.DefaultAmount && (amodifier.DefaultAmount - amodifier.Amount)>1;
                 // A gap of exactly one prints "Убрать" with no count; the two flags split on the
                 // size of the gap, so at most one of them holds.
-                var __needRemoveDefaultSmartOneFromSeveral = amodifier.Amount > 0 && amodifier.Amount < amodifier.DefaultAmount && (amodifier.DefaultAmount - amodifier.Amount)==1;
+                var needRemoveDefaultSmartOneFromSeveral = amodifier.Amount > 0 && amodifier.Amount < amodifier.DefaultAmount && (amodifier.DefaultAmount - amodifier.Amount)==1;
                 // Extras above a non-zero default follow the same split: default 1 and amount 4
                 // gives "Доп 3", while a gap of one gives "ДОП" alone.
-                var __needExtraPartialDefaultSmart = amodifier.DefaultAmount > 0 && amodifier.Amount > amodifier.DefaultAmount && (amodifier.Amount-amodifier.DefaultAmount)>1;
-                var __needExtraOneFromSeverakSmart = amodifier.DefaultAmount > 0 && amodifier.Amount > amodifier.DefaultAmount && (amodifier.Amount - amodifier.DefaultAmount) == 1;                
+                var needExtraPartialDefaultSmart = amodifier.DefaultAmount > 0 && amodifier.Amount > amodifier.DefaultAmount && (amodifier.Amount-amodifier.DefaultAmount)>1;
+                var needExtraOneFromSeveralSmart = amodifier.DefaultAmount > 0 && amodifier.Amount > amodifier.DefaultAmount && (amodifier.Amount - amodifier.DefaultAmount) == 1;                
                 // A modifier with no default is an addition: amount 2 prints "ДОБ 2", amount 1
                 // prints "ДОБ", and amount 0 prints nothing.
-                var __needExtra = amodifier.DefaultAmount == 0 && amodifier.Amount > 1;
-                var __needSingle = amodifier.DefaultAmount == 0 && amodifier.Amount == 1;
+                var needExtra = amodifier.DefaultAmount == 0 && amodifier.Amount > 1;
+                var needSingle = amodifier.DefaultAmount == 0 && amodifier.Amount == 1;
                 // Only in compressed mode is an unchanged smart-grill default printed, as
                 // "ТОЛЬКО", naming the one default ingredient that stays.
-                var __onlyIfSmartCompressed = amodifier.DefaultAmount > 0 && amodifier.Amount == amodifier.DefaultAmount && compressed && __gillAvailAll;               
+                var onlyIfSmartCompressed = amodifier.DefaultAmount > 0 && amodifier.Amount == amodifier.DefaultAmount && compressed && isSmartGrill;               
                 // A modifier matching none of these flags, such as an unchanged default in
                 // uncompressed mode, yields no line.
-                if (__needRemoveDefaultSmart || __onlyIfSmartCompressed || __needPartialRemoveDefaultSmart || __needRemoveDefaultSmartOneFromSeveral || __needExtraPartialDefaultSmart || __needExtraOneFromSeverakSmart || __needExtra || __needSingle)
+                if (needRemoveDefaultSmart || onlyIfSmartCompressed || needPartialRemoveDefaultSmart || needRemoveDefaultSmartOneFromSeveral || needExtraPartialDefaultSmart || needExtraOneFromSeveralSmart || needExtra || needSingle)
                 {
                     var stringBuilder = new System.Text.StringBuilder();
                     // The branches run in priority order, so the first matching flag picks the
                     // prefix and ТОЛЬКО is used only when nothing else matches.
-                    if (__needRemoveDefaultSmart)
+                    if (needRemoveDefaultSmart)
                     {
                         stringBuilder.Append("БЕЗ ");
                     }
-                    else if (__needPartialRemoveDefaultSmart)
+                    else if (needPartialRemoveDefaultSmart)
                     {
                         stringBuilder.Append($"Убрать {amodifier.DefaultAmount - amodifier.Amount} ");
                     }
-                    else if (__needRemoveDefaultSmartOneFromSeveral)
+                    else if (needRemoveDefaultSmartOneFromSeveral)
                     {
                         stringBuilder.Append("Убрать ");
                     }
-                    else if (__needExtraPartialDefaultSmart)
+                    else if (needExtraPartialDefaultSmart)
                     {
                         stringBuilder.Append($"Доп {amodifier.Amount-amodifier.DefaultAmount} ");
                     }
-                    else if (__needExtraOneFromSeverakSmart)
+                    else if (needExtraOneFromSeveralSmart)
                     {
                         stringBuilder.Append("ДОП ");
                     }
-                    else if (__needExtra)
+                    else if (needExtra)
                     {
                         stringBuilder.Append($"ДОБ {amodifier.Amount} ");
                     }
-                    else if (__needSingle)
+                    else if (needSingle)
                     {
                         stringBuilder.Append("ДОБ ");
                     }
-                    else if (__onlyIfSmartCompressed)
+                    else if (onlyIfSmartCompressed)
                     {
                         stringBuilder.Append("ТОЛЬКО ");
                     }
