@@ -46,9 +46,8 @@ internal static class QueryHelpers<TEntity>
     internal static string GetColumnValues(TEntity entity)
     {
         List<string> columnValues = new();
-        foreach (PropertyInfo propertyInfo in PropertyInfos)
+        foreach (PropertyInfo pi in PropertyInfos)
         {
-            PropertyInfo pi = propertyInfo;
             Type type = pi.PropertyType;
             // This filter must stay the same as the one in ColumnNamesInternal or the value count
             // will not match the column count.
@@ -56,14 +55,13 @@ internal static class QueryHelpers<TEntity>
                 && type != typeof(string))
                 continue;
                 
-            string strVal = SetValue(entity, pi);
-            columnValues.Add(strVal);
+            columnValues.Add(GetPropertyValueString(entity, pi));
         }
         return $"({string.Join(",", columnValues)})";
     }
 
     // Вернуть строковое представление значения постоянной. 
-    private static string SetValue(object? instance, PropertyInfo propertyInfo)
+    private static string GetPropertyValueString(object? instance, PropertyInfo propertyInfo)
     {
         return ConvertValueToString(instance == null ? null : propertyInfo.GetValue(instance), propertyInfo.PropertyType);
     }
