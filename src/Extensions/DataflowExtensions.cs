@@ -8,10 +8,10 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Extensions
         /// Links both branches with complementary filters so every message matches exactly one; the
         /// predicate runs once per link, so it must give the same answer both times.
         /// </summary>
-        public static void ConditionalLinkTo<TParam>(this ISourceBlock<TParam> target, ITargetBlock<TParam> ifBlock, ITargetBlock<TParam> elseBlock, Predicate<TParam> predicate, DataflowLinkOptions dataflowLinkOptions)
+        public static void ConditionalLinkTo<TParam>(this ISourceBlock<TParam> source, ITargetBlock<TParam> ifBlock, ITargetBlock<TParam> elseBlock, Predicate<TParam> predicate, DataflowLinkOptions dataflowLinkOptions)
         {
-            target.LinkTo(ifBlock, dataflowLinkOptions, e => predicate(e));
-            target.LinkTo(elseBlock, dataflowLinkOptions, e => !predicate(e));
+            source.LinkTo(ifBlock, dataflowLinkOptions, e => predicate(e));
+            source.LinkTo(elseBlock, dataflowLinkOptions, e => !predicate(e));
         }
     }
 }
