@@ -8,10 +8,10 @@ internal static class KitchenStatusHelper
     private const string QueuedStatusName = "QUEUED";
     private const string ReadyForCookingStatusName = "READY_FOR_COOKING";
     private const string CookingStatusNameBase = "COOKING_";
-    private const string Cooking1StatusNameBase = "COOKING_1";
-    private const string Cooking2StatusNameBase = "COOKING_2";
-    private const string Cooking3StatusNameBase = "COOKING_3";
-    private const string Cooking4StatusNameBase = "COOKING_4";
+    private const string Cooking1StatusName = "COOKING_1";
+    private const string Cooking2StatusName = "COOKING_2";
+    private const string Cooking3StatusName = "COOKING_3";
+    private const string Cooking4StatusName = "COOKING_4";
     private const string CompletedStatusName = "COMPLETED";
     private const string ServedStatusName = "SERVED";
 
@@ -32,16 +32,16 @@ internal static class KitchenStatusHelper
                 break;
             // Each COOKING_n code maps to its own cooking stage; CookingStatusNameBase itself
             // matches no case and yields null.
-            case Cooking1StatusNameBase:
+            case Cooking1StatusName:
                 kitchenOrderItemProcessingStatus = KitchenOrderItemProcessingStatus.PreparationCooking1;
                 break;
-            case Cooking2StatusNameBase:
+            case Cooking2StatusName:
                 kitchenOrderItemProcessingStatus = KitchenOrderItemProcessingStatus.PreparationCooking2;
                 break;
-            case Cooking3StatusNameBase:
+            case Cooking3StatusName:
                 kitchenOrderItemProcessingStatus = KitchenOrderItemProcessingStatus.PreparationCooking3;
                 break;
-            case Cooking4StatusNameBase:
+            case Cooking4StatusName:
                 kitchenOrderItemProcessingStatus = KitchenOrderItemProcessingStatus.PreparationCooking4;
                 break;
             case CompletedStatusName:
@@ -65,7 +65,7 @@ internal static class KitchenStatusHelper
         {
             QueuedStatusName => 0,
             ReadyForCookingStatusName => 1,
-            Cooking4StatusNameBase => 2,
+            Cooking4StatusName => 2,
             CompletedStatusName => 3,
             ServedStatusName => 4,
             _ => null
@@ -82,7 +82,7 @@ internal static class KitchenStatusHelper
         {
             KitchenOrderState.Queued => QueuedStatusName,
             KitchenOrderState.ReadyForCooking => ReadyForCookingStatusName,
-            KitchenOrderState.Cooking => Cooking4StatusNameBase,
+            KitchenOrderState.Cooking => Cooking4StatusName,
             KitchenOrderState.Completed => CompletedStatusName,
             KitchenOrderState.Served => ServedStatusName,
             _ => string.Empty
@@ -115,7 +115,7 @@ internal static class KitchenStatusHelper
         {
             QueuedStatusName => KitchenOrderState.Queued,
             ReadyForCookingStatusName => KitchenOrderState.ReadyForCooking,
-            Cooking4StatusNameBase => KitchenOrderState.Cooking,
+            Cooking4StatusName => KitchenOrderState.Cooking,
             CompletedStatusName => KitchenOrderState.Completed,
             ServedStatusName => KitchenOrderState.Served,
             _ => null
