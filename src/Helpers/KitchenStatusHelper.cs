@@ -76,9 +76,9 @@ internal static class KitchenStatusHelper
     /// Inverse of GetPreparationOrderStatusCode by name: Cooking is written as COOKING_4, and any
     /// unlisted state gives an empty string.
     /// </summary>
-    public static string GetOrderStatusName(KitchenOrderState preparationStatusCode)
+    public static string GetOrderStatusName(KitchenOrderState state)
     {
-        return preparationStatusCode switch
+        return state switch
         {
             KitchenOrderState.Queued => QueuedStatusName,
             KitchenOrderState.ReadyForCooking => ReadyForCookingStatusName,
@@ -93,9 +93,9 @@ internal static class KitchenStatusHelper
     /// Unlisted states fall back to PreparationQueued rather than failing, so the result is never
     /// null.
     /// </summary>
-    public static KitchenOrderProcessingStatus GetKitchenOrderProcessingStatus(KitchenOrderState preparationStatusCode)
+    public static KitchenOrderProcessingStatus GetKitchenOrderProcessingStatus(KitchenOrderState state)
     {
-        return preparationStatusCode switch
+        return state switch
         {
             KitchenOrderState.Queued => KitchenOrderProcessingStatus.PreparationQueued,
             KitchenOrderState.ReadyForCooking => KitchenOrderProcessingStatus.PreparationQueued,
