@@ -334,11 +334,11 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin
                                !type.IsInterface &&
                                !type.IsAbstract);
 
-            foreach (var counterType in metricTypes)
+            foreach (var metricType in metricTypes)
             {
-                _services.TryAddSingleton(counterType);
+                _services.TryAddSingleton(metricType);
                 _services.AddSingleton(typeof(Services.Metrics.Contracts.IMetric), sp =>
-                    (Services.Metrics.Contracts.IMetric)sp.GetRequiredService(counterType));
+                    (Services.Metrics.Contracts.IMetric)sp.GetRequiredService(metricType));
             }
         }
 
