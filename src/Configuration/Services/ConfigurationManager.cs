@@ -82,7 +82,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Configuration.Services
         /// </summary>
         public void InitializeConfiguration(CancellationToken cancellationToken)
         {
-            var createdNewConfigFile = _fileConfigurationService.TryInitConfigurationFile();
+            var configFileIsAvailable = _fileConfigurationService.TryInitConfigurationFile();
             var configurationWasUpdated = TryUpdateConfigurationFromBraratroWebInternal(cancellationToken);
 
             if (configurationWasUpdated)
@@ -90,14 +90,14 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Configuration.Services
                 return;
             }
 
-            // An existing file with no remote config is treated as a failure rather than read
-            // back.
-            if (!createdNewConfigFile)
+            // Without a remote config and without a file that could be found or created there is
+            // nothing to start from.
+            if (!configFileIsAvailable)
             {
                 throw new Exception("Couldn't fetch plugin configuration!");
             }
 
-            // Reached only when the file was just created, so the read may yield null and throw.
+            // Reached only when the file was found or created; an empty one reads as null and throws.
             _configuration = _fileConfigurationService.GetConfigurationFromFile()
                 ?? throw new Exception("Couldn't initialize plugin configuration!");
         }
