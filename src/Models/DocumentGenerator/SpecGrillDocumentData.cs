@@ -55,10 +55,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Models.DocumentGenerator
 
         public bool IsCancel { get; private set; }
 
-        /// <summary>
-        /// The Name of each modifier is stored in the translation slot of the tuple.
-        /// </summary>
-        public List<(Guid? id, decimal amount, Guid productId, string translation, decimal defaultAmount, bool smartGrill, bool deleted)> Modifiers { get; private set; }
+        public List<(Guid? id, decimal amount, Guid productId, string name, decimal defaultAmount, bool smartGrill, bool deleted)> Modifiers { get; private set; }
 
         /// <summary>
         /// Kept as the same list reference passed in, unlike Modifiers.
