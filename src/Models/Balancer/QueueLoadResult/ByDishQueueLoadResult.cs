@@ -21,9 +21,9 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Models.Balancer.QueueLoadResult
             {
                 // One item adds one to every queue it was assigned across its queue types; an item
                 // on queues 3 and 5 gives {3:1, 5:1}.
-                foreach (var queue in orderItem.QueueByQueueTypes.Select(qbqt => qbqt.QueueData).ToArray())
+                foreach (var queueData in orderItem.QueueByQueueTypes.Select(qbqt => qbqt.QueueData).ToArray())
                 {
-                    var queueCode = queue.Queue.Code;
+                    var queueCode = queueData.Queue.Code;
                     if (!QueueLoadByCode.TryGetValue(queueCode, out int count))
                     {
                         QueueLoadByCode[queueCode] = 1;
