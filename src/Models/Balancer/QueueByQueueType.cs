@@ -33,18 +33,12 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Models.Balancer
                 if (first == null || second == null)
                     return false;
 
-                var firstQueueTypeId = first.QueueTypeId;
-                var secondQueueTypeId = second.QueueTypeId;
-
-                if (!string.Equals(firstQueueTypeId, secondQueueTypeId, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(first.QueueTypeId, second.QueueTypeId, StringComparison.OrdinalIgnoreCase))
                 {
                     return false;
                 }
 
-                var firstCode = first.QueueData.Queue.Code;
-                var secondCode = second.QueueData.Queue.Code;
-
-                return firstCode == secondCode;
+                return first.QueueData.Queue.Code == second.QueueData.Queue.Code;
             }
 
             /// <summary>
