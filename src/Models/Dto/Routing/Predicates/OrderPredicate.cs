@@ -119,7 +119,7 @@ internal sealed class OrderPredicate
             .GroupBy(statusEvent => statusEvent.OrderState)
             .ToDictionary(
                 g => g.Key,
-                g => (IReadOnlyCollection<StatusEvent>)g.Select(s => s).ToList()
+                g => (IReadOnlyCollection<StatusEvent>)g.ToList()
             );
     }
 }
