@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Brarovo.Front.Api.KdsBalancerPlugin.Database.Contracts;
 using Brarovo.Front.Api.KdsBalancerPlugin.Models.Settings;
 using Brarovo.Front.Api.KdsBalancerPlugin.Services.Contracts;
-using Brarovo.Front.Api.KdsBalancerPlugin.Services.Implementations;
 using Brarovo.Front.Api.KdsBalancerPlugin.Utils;
 
 namespace Brarovo.Front.Api.KdsBalancerPlugin.Services.BackgroundServices;

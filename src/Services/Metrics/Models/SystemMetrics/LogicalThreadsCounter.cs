@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using Brarovo.Front.Api.KdsBalancerPlugin.Services.Implementations;
 using Brarovo.Front.Api.KdsBalancerPlugin.Services.Metrics.Contracts;
 using Brarovo.Front.Api.KdsBalancerPlugin.Utils;
 
