@@ -26,23 +26,23 @@ internal sealed class BumpService: IBumpService
     private readonly IEventQueueManager<(EventContext Event, BumpContext Bump)> _eventQueueManager;
     private readonly ITerminalRouter _terminalRouter;
     private readonly IExternalDataManager _externalDataManager;
-    private readonly IConfigurationManager _pluginConfiguration;
+    private readonly IConfigurationManager _configurationManager;
 
-    public BumpService(IPluginLogger logger, IPluginContextService pluginContextService, IEventQueueManager<(EventContext Event, BumpContext Bump)> eventQueueManager, ITerminalRouter terminalRouter, IExternalDataManager externalDataManager, IConfigurationManager pluginConfiguration)
+    public BumpService(IPluginLogger logger, IPluginContextService pluginContextService, IEventQueueManager<(EventContext Event, BumpContext Bump)> eventQueueManager, ITerminalRouter terminalRouter, IExternalDataManager externalDataManager, IConfigurationManager configurationManager)
     {
         CheckThat.IsNotNull(logger, nameof(logger));
         CheckThat.IsNotNull(pluginContextService, nameof(pluginContextService));
         CheckThat.IsNotNull(eventQueueManager, nameof(eventQueueManager));
         CheckThat.IsNotNull(terminalRouter, nameof(terminalRouter));
         CheckThat.IsNotNull(externalDataManager, nameof(externalDataManager));
-        CheckThat.IsNotNull(pluginConfiguration, nameof(pluginConfiguration));
+        CheckThat.IsNotNull(configurationManager, nameof(configurationManager));
 
         _logger = logger;
         _pluginContextService = pluginContextService;
         _eventQueueManager = eventQueueManager;
         _terminalRouter = terminalRouter;
         _externalDataManager = externalDataManager;
-        _pluginConfiguration = pluginConfiguration;
+        _configurationManager = configurationManager;
     }
 
     /// <summary>
@@ -94,7 +94,7 @@ internal sealed class BumpService: IBumpService
 
         // Terminals may be null, and a request without a matching terminal code falls through to a
         // single-order bump.
-        var targetTerminal = _pluginConfiguration.GetConfiguration().Terminals?
+        var targetTerminal = _configurationManager.GetConfiguration().Terminals?
             .FirstOrDefault(t => t.Code == request.TerminalCode);
         // Only a terminal configured with BumpAllMultiOrders bumps the whole group; everywhere
         // else the order goes out alone.
@@ -240,7 +240,7 @@ internal sealed class BumpService: IBumpService
     public void BumpOrdersFromTerminal((IViewManager ViewManager, IReceiptPrinter ReceiptPrinter) ctx)
     {
         // Terminals may be null, as in ProcessRequest; the chooser is then empty.
-        var targetTerminals = _pluginConfiguration.GetConfiguration().Terminals?.ToArray() ?? [];
+        var targetTerminals = _configurationManager.GetConfiguration().Terminals?.ToArray() ?? [];
         var index = ctx.ViewManager.ShowChooserPopup("Выберите терминал",
             targetTerminals.Select(i => i.Name).ToArray());
         // A negative index means the chooser was closed without a choice.
