@@ -636,13 +636,13 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             // Terminals with blank codes are dropped, and on duplicate codes (ignoring case) the
             // first one wins. A code changed in braratroWeb but missing from this map is sent to
             // braratroWeb yet never saved locally.
-            var affectedTerminalsDict = pluginConfiguration.Terminals
+            var terminalsByCode = pluginConfiguration.Terminals
                 .Where(t => !string.IsNullOrWhiteSpace(t.Code))
                 .GroupBy(t => t.Code, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             // Queue codes are grouped exactly, and on duplicates only the first queue gets its
             // flag set.
-            var affectedQueuesDict = pluginConfiguration.QueueGroups
+            var queuesByCode = pluginConfiguration.QueueGroups
                 .SelectMany(g => g.Queues)
                 .GroupBy(q => q.Code)
                 .ToDictionary(g => g.Key, g => g.First());
@@ -660,7 +660,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                         Status = request.IsActive
                     });
 
-                    if (affectedTerminalsDict.TryGetValue(affectedTerminalCode, out var affectedTermConfig))
+                    if (terminalsByCode.TryGetValue(affectedTerminalCode, out var affectedTermConfig))
                     {
                         affectedTermConfig.IsActive = request.IsActive;
                         isTerminalChanged = true;
@@ -677,7 +677,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             // cannot fail here.
             foreach (var affectedQueueCode in affectedQueues)
             {
-                if (affectedQueuesDict.TryGetValue(affectedQueueCode, out var queue))
+                if (queuesByCode.TryGetValue(affectedQueueCode, out var queue))
                 {
                     queue.IsActive = request.IsActive;
                     isTerminalChanged = true;
