@@ -632,7 +632,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             var pluginConfiguration = _configurationManager.GetConfiguration();
 
             var braratroWebTerminalErrors = new List<string>();
-            var isTerminalChanged = false;
+            var isConfigurationChanged = false;
             // Terminals with blank codes are dropped, and on duplicate codes (ignoring case) the
             // first one wins. A code changed in braratroWeb but missing from this map is sent to
             // braratroWeb yet never saved locally.
@@ -663,7 +663,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                     if (terminalsByCode.TryGetValue(affectedTerminalCode, out var affectedTermConfig))
                     {
                         affectedTermConfig.IsActive = request.IsActive;
-                        isTerminalChanged = true;
+                        isConfigurationChanged = true;
                     }
                 }
                 catch (Exception ex)
@@ -680,11 +680,11 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 if (queuesByCode.TryGetValue(affectedQueueCode, out var queue))
                 {
                     queue.IsActive = request.IsActive;
-                    isTerminalChanged = true;
+                    isConfigurationChanged = true;
                 }
             }
 
-            if (isTerminalChanged)
+            if (isConfigurationChanged)
             {
                 _configurationManager.Update(pluginConfiguration);
             }
