@@ -24,7 +24,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services.Metrics {
         }
         
         private string GetInstanceNameInternal() {
-            Process   currentNProcess  = Process.GetCurrentProcess();
+            Process   currentProcess   = Process.GetCurrentProcess();
             var       pcCategory       = new PerformanceCounterCategory("Process");
             var       instanceNames    = pcCategory.GetInstanceNames();
             
@@ -38,7 +38,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services.Metrics {
                         var pidValue   = (int)counterPid.NextValue();
 
                         // Mono reads 0 here and names each instance "<pid>/<name>" instead.
-                        if (pidValue == currentNProcess.Id || instanceName.StartsWith($"{currentNProcess.Id}/")) {
+                        if (pidValue == currentProcess.Id || instanceName.StartsWith($"{currentProcess.Id}/")) {
                             return instanceName;
                         }
                     }
@@ -50,7 +50,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services.Metrics {
             }
             
             // Reached when no instance matches, including when every counter read threw.
-            throw new InvalidOperationException($@"Cannot find instance name for process [{currentNProcess.ProcessName}] (PID={currentNProcess.Id}) in category [{pcCategory.CategoryName}]");
+            throw new InvalidOperationException($@"Cannot find instance name for process [{currentProcess.ProcessName}] (PID={currentProcess.Id}) in category [{pcCategory.CategoryName}]");
         }
     }
 }
