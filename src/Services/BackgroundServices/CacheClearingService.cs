@@ -65,7 +65,7 @@ internal sealed class CacheClearingService : BackgroundServiceBase
         {
             // The loop recomputes the target from the current local time on every pass, so after a
             // clearing the next run is the same hour and minute on the next day.
-            while (!cancellationToken.IsCancellationRequested == true)
+            while (!cancellationToken.IsCancellationRequested)
             {
                 DateTime now = _timeProvider.GetLocalNow().DateTime;
                 DateTime nextTimeOccurrence = GetNextTimeOccurrence(
