@@ -179,7 +179,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 // cleared and the planned statuses are not saved; a repeated bump for the same
                 // terminal tries the same updates again.
                 throw;
-            };
+            }
 
             _logger.Information($"{logPrefix} Order and order's items statuses were updated.");
             // Routing is cleared after the first successful bump from any terminal. Routing saved
