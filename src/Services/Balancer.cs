@@ -852,18 +852,18 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
 			// Worked example: new {5: 3} and previous {5: 1, 7: 2} give +2 increments on queue 5
 			// and 2 decrements on queue 7. The load never goes below zero because
 			// DecrementQueueLoad clamps it.
-			var newLoadResult = balanceResult.GetQueueLoadResult().QueueLoadByCode;
+			var newLoads = balanceResult.GetQueueLoadResult().QueueLoadByCode;
 			var previousLoads = previousLoadResult?.QueueLoadByCode ?? new Dictionary<int, int>();
 
 			// Объединяем все очереди (новые и старые)
-			var allQueues = newLoadResult.Keys.Union(previousLoads.Keys);
+			var allQueues = newLoads.Keys.Union(previousLoads.Keys);
 
 			foreach (var queueCode in allQueues)
 			{
-				newLoadResult.TryGetValue(queueCode, out var wasCount);
-				previousLoads.TryGetValue(queueCode, out var isCount);
+				newLoads.TryGetValue(queueCode, out var newCount);
+				previousLoads.TryGetValue(queueCode, out var previousCount);
 
-				var difference = wasCount - isCount;
+				var difference = newCount - previousCount;
 
 				if (difference > 0)
 				{
