@@ -170,25 +170,25 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             // This stays empty for a new order. For a known order it receives copies of the saved
             // items taken before they are updated, so the context can compare the items before and
             // after.
-            var firstOrderItemsList = new List<OrderItem>();
+            var previousOrderItems = new List<OrderItem>();
             // This keeps the status as it was before the update. For a new order it is the status
             // after creation, because there is no earlier one.
-            OrderStatus orderStatus;
+            OrderStatus previousOrderStatus;
             var orderData = GetOrderData(kitchenOrder);
 
             if (orderData == null)
             {
                 orderData = CreateNewOrderData(eventContext, items, isPaymentProcessed, logPrefix);
-                orderStatus = orderData.OrderStatus;
+                previousOrderStatus = orderData.OrderStatus;
             }
             else
             {
                 // These are copied through OrderItem.Create and not referenced, because
                 // UpdateOrderData below changes the saved items in place. Referencing them would
                 // make the "before" list match the "after" list.
-                firstOrderItemsList = orderData.OrderItems.Select(item => OrderItem.Create(item.Id, item.OrderId, item.ProductId,
+                previousOrderItems = orderData.OrderItems.Select(item => OrderItem.Create(item.Id, item.OrderId, item.ProductId,
                     item.ProductQuantity, item.Name, item.ProcessingStatus, item.IsDeleted, item.IsModifier, item.IsSeparate)).ToList();
-                orderStatus = orderData.OrderStatus;
+                previousOrderStatus = orderData.OrderStatus;
                 UpdateOrderData(orderData, items, bumpContext, order, isPaymentProcessed, logPrefix);
             }
 
@@ -201,7 +201,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
 
             _logger.Information(logPrefix + " Order info:" +
                                 $"\nNumber [{eventContext.Order.Number}]," +
-                                $"\nPrevious status [{orderStatus}]," +
+                                $"\nPrevious status [{previousOrderStatus}]," +
                                 $"\nStatus [{orderData.OrderStatus}]," +
                                 $"\nState [{orderData.State}]," +
                                 $"\nKitchen status [{kitchenOrder.ProcessingStatus}]," +
@@ -211,9 +211,9 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                                 $"\nDeleted items count [{deletedItems.Length}]");
 
             var orderContext = new OrderContext(kitchenOrder.BaseOrderId, kitchenOrder.Id, kitchenOrder.Number,
-                orderStatus,  orderData.OrderStatus, orderData.State, kitchenOrder.OriginName, isPaymentProcessed, orderData.SkipCar,
+                previousOrderStatus,  orderData.OrderStatus, orderData.State, kitchenOrder.OriginName, isPaymentProcessed, orderData.SkipCar,
                 paymentTypes, orderTypeId, kitchenOrder.ProcessingStatus, items, deletedItems, orderData.IsParked,
-                orderData.SkipForward, firstOrderItemsList, orderData.OrderItems.ToList(),
+                orderData.SkipForward, previousOrderItems, orderData.OrderItems.ToList(),
                 _externalDataManager.GetKitchenOrderData<KitchenOrderData>(kitchenOrder)?.Queue?.QueueCode ?? -1);
 
             return (eventContext, bumpContext, orderContext);
