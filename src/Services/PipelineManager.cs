@@ -58,7 +58,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
         private readonly ITerminalRouter _terminalRouter;
         private readonly IHistoryManager _historyManager;
         private readonly IExternalDataAdapter _externalDataAdapter;
-        private readonly IOrderDataExtractor _orderManager;
+        private readonly IOrderDataExtractor _orderDataExtractor;
         private readonly IOrderFilter _orderFilter;
         private readonly IBalancer _balancer;
         private readonly IPrintService _printService;
@@ -76,7 +76,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             ITerminalRouter terminalRouter,
             IHistoryManager historyManager,
             IExternalDataAdapter externalDataAdapter,
-            IOrderDataExtractor orderManager,
+            IOrderDataExtractor orderDataExtractor,
             IOrderFilter orderFilter,
             IMetricProvider metricProvider,
             IBalancer balancer,
@@ -91,7 +91,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             CheckThat.IsNotNull(historyManager, nameof(historyManager));
             CheckThat.IsNotNull(externalDataAdapter, nameof(externalDataAdapter));
             CheckThat.IsNotNull(orderFilter, nameof(orderFilter));
-            CheckThat.IsNotNull(orderManager, nameof(orderManager));
+            CheckThat.IsNotNull(orderDataExtractor, nameof(orderDataExtractor));
             CheckThat.IsNotNull(metricProvider, nameof(metricProvider));
             CheckThat.IsNotNull(balancer, nameof(balancer));
             CheckThat.IsNotNull(printService, nameof(printService));
@@ -104,7 +104,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             _terminalRouter = terminalRouter;
             _historyManager = historyManager;
             _externalDataAdapter = externalDataAdapter;
-            _orderManager = orderManager;
+            _orderDataExtractor = orderDataExtractor;
             _orderFilter = orderFilter;
             _balancer = balancer;
             _printService = printService;
@@ -236,7 +236,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
 
                 try
                 {
-                    return _orderManager.ExtractOrderData(e.Item1, e.Item2);
+                    return _orderDataExtractor.ExtractOrderData(e.Item1, e.Item2);
                 }
                 catch (Exception exception)
                 {
