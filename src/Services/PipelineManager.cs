@@ -152,7 +152,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
         {
             // This is the entry stage for the whole shared pipeline, and it passes the pair
             // through unchanged.
-            var itemsFolder = new TransformBlock<(EventContext, BumpContext), (EventContext, BumpContext)>(e =>
+            var pipelineEntry = new TransformBlock<(EventContext, BumpContext), (EventContext, BumpContext)>(e =>
             {
                 return (e.Item1, e.Item2);
             }, s_QueueOptions);
@@ -160,7 +160,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             var kitchenOrderUpdaterBlock = new TransformBlock<(EventContext, BumpContext), (EventContext, BumpContext)>(e =>
             {
 
-                // This block runs only when KouEnabled is set. Otherwise itemsFolder links
+                // This block runs only when KouEnabled is set. Otherwise pipelineEntry links
                 // straight to the filter.
                 try
                 {
@@ -176,7 +176,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 }
             }, s_QueueOptions);
 
-            var orderFiltrate = new TransformBlock<(EventContext, BumpContext), (EventContext, BumpContext)>(e =>
+            var filterOrder = new TransformBlock<(EventContext, BumpContext), (EventContext, BumpContext)>(e =>
             {
                 // A failure from an earlier step only aborts the event here. The bump context is
                 // dropped, and the event takes the Dump branch on the next link.
@@ -209,7 +209,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             // stage skips its work and passes it on with the other contexts set to null. A
             // throwing stage stores its exception on the event instead of faulting the block,
             // since a faulted block would stop the shared pipeline for all orders.
-            var sigmaFilter = new TransformBlock<(EventContext, BumpContext), (EventContext, BumpContext)>(e =>
+            var processBumpRequest = new TransformBlock<(EventContext, BumpContext), (EventContext, BumpContext)>(e =>
             {
                 if (e.Item1.Exception != null)
                 {
@@ -350,20 +350,20 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
 
             if (_pluginSettings.KouEnabled)
             {
-                itemsFolder.LinkTo(kitchenOrderUpdaterBlock, s_DataflowLinkOptions);
+                pipelineEntry.LinkTo(kitchenOrderUpdaterBlock, s_DataflowLinkOptions);
                 // Events without a BumpContext go straight to filtering. Bump requests first pass
-                // through sigmaFilter, which then feeds orderFiltrate.
-                kitchenOrderUpdaterBlock.ConditionalLinkTo(orderFiltrate, sigmaFilter, e => e.Item2 == null, s_DataflowLinkOptions);
+                // through processBumpRequest, which then feeds filterOrder.
+                kitchenOrderUpdaterBlock.ConditionalLinkTo(filterOrder, processBumpRequest, e => e.Item2 == null, s_DataflowLinkOptions);
             }
             else
             {
-                itemsFolder.ConditionalLinkTo(orderFiltrate, sigmaFilter, e => e.Item2 == null, s_DataflowLinkOptions);
+                pipelineEntry.ConditionalLinkTo(filterOrder, processBumpRequest, e => e.Item2 == null, s_DataflowLinkOptions);
             }
 
-            sigmaFilter.LinkTo(orderFiltrate, s_DataflowLinkOptions);
+            processBumpRequest.LinkTo(filterOrder, s_DataflowLinkOptions);
             // Events marked to abort, including any that failed before or in filtering, leave here
             // for Dump. Everything else continues to data extraction.
-            orderFiltrate.ConditionalLinkTo(dump, extractData, e => e.Item1.AbortProcessing, s_DataflowLinkOptions);
+            filterOrder.ConditionalLinkTo(dump, extractData, e => e.Item1.AbortProcessing, s_DataflowLinkOptions);
             extractData.LinkTo(balance, s_DataflowLinkOptions);
             balance.LinkTo(route, s_DataflowLinkOptions);
             route.LinkTo(history, s_DataflowLinkOptions);
@@ -371,7 +371,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             print.LinkTo(saveExternalData, s_DataflowLinkOptions);
             saveExternalData.LinkTo(afterProcessing, s_DataflowLinkOptions);
 
-            return itemsFolder;
+            return pipelineEntry;
         }
 
         private BufferBlock<(EventContext, BumpContext)> CreateNewOrderPipeline(Guid orderId)
