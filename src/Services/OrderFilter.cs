@@ -1,4 +1,3 @@
-using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.KdsBalancerPlugin.Models.Context;
@@ -103,8 +102,8 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             }
 
             _logger.Information($"{logPrefix} " +
-                $"Order status [{eventContext.Order.Status}], revision [{((IVersionedEntity)eventContext.Order).Revision}]. " +
-                $"Kitchen order revision [{((IVersionedEntity)eventContext.KitchenOrder).Revision}]");
+                $"Order status [{eventContext.Order.Status}], revision [{eventContext.Order.Revision}]. " +
+                $"Kitchen order revision [{eventContext.KitchenOrder.Revision}]");
 
             var orderData = _orderDataExtractor.GetOrderData(eventContext.KitchenOrder);
             // With no saved order data there is nothing to compare against, so the order is
