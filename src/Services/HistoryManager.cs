@@ -368,18 +368,13 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             var itemsHistory = orderContext.KitchenItems
                 .Where(item => item.IsVisible)
                 .ToArray()
-                .Select(item =>
-                {
-                    var itemHistory = OrderItemHistory.Create(
-                        Guid.NewGuid(),
-                        orderContext.KitchenOrderId,
-                        item.Id,
-                        string.Empty,
-                        item.ProcessingStatus,
-                        now);
-
-                    return itemHistory;
-                })
+                .Select(item => OrderItemHistory.Create(
+                    Guid.NewGuid(),
+                    orderContext.KitchenOrderId,
+                    item.Id,
+                    string.Empty,
+                    item.ProcessingStatus,
+                    now))
                 .ToArray();
 
             SaveOrderItemsHistory(orderContext.KitchenOrderId, itemsHistory);
