@@ -137,32 +137,32 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             return orderProductItem.Modifiers?.Where(i => i.Product.Number != IgnoreModifierNumber)
                 .Select(i =>
                 {
-                    var productId = i.Id;
+                    var orderModifierItemId = i.Id;
                     // The amount is per unit of the parent item. For example, 4 of a modifier on 2
                     // dishes gives 2, unless the amount is independent of the parent. A deleted
                     // modifier counts as 0, so it reads as removed against its default.
                     var amount = (i.Deleted ? decimal.Zero : i.Amount) / (i.AmountIndependentOfParentAmount ? decimal.One : orderProductItem.Amount);
-                    var productId1 = i.Product.Id;
+                    var productId = i.Product.Id;
                     var name = i.Product.Name;
                     // First throws if the modifier's product is missing from the product's
                     // modifier groups.
                     var defaultAmount = availableModifierGroups.SelectMany(mg => mg.Items).First(m => m.Product.Equals(i.Product)).DefaultAmount;
                     var smartGrill = i.Product.ProductTags?.Any(t => t.Group.Equals(sgTag) && t.Value == "Enabled") == true;
                     var isDeleted = i.Deleted;
-                    return new OrderProductItemModifier(productId, amount, productId1, name, (decimal)defaultAmount, smartGrill, isDeleted);
+                    return new OrderProductItemModifier(orderModifierItemId, amount, productId, name, (decimal)defaultAmount, smartGrill, isDeleted);
                 })
                 .Concat(orderProductItem.ZeroAmountModifiersData.Where(i => i.Product.Number != IgnoreModifierNumber)
                 .Select(i =>
                 {
                     var orderModifierItemId = (Guid?)null;
                     var zeroAmountModifierAmount = decimal.Zero;
-                    var productId1 = i.Product.Id;
+                    var productId = i.Product.Id;
                     var name = i.Product.Name;
                     // Zero-amount modifiers carry no amount, so the default is taken per unit, as
                     // for regular modifiers.
                     var defaultAmount = (decimal)availableModifierGroups.SelectMany(mg => mg.Items).First(m => m.Product.Equals(i.Product)).DefaultAmount;
                     var smartGrill = i.Product.ProductTags?.Any(t => t.Group.Equals(sgTag) && t.Value == "Enabled") == true;
-                    return new OrderProductItemModifier(orderModifierItemId, zeroAmountModifierAmount, productId1, name, defaultAmount, smartGrill, false);
+                    return new OrderProductItemModifier(orderModifierItemId, zeroAmountModifierAmount, productId, name, defaultAmount, smartGrill, false);
                 })).ToList() ?? new List<OrderProductItemModifier>();
         }
 
