@@ -176,14 +176,14 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
         /// <summary>
         /// The default parameter value is true, but GetData always passes the flag explicitly.
         /// </summary>
-        private IEnumerable<string> CompressedModifiers(IEnumerable<OrderProductItemModifier> grp, bool isSmartGrillOrderProductItem = true)
+        private IEnumerable<string> CompressedModifiers(IEnumerable<OrderProductItemModifier> modifiers, bool isSmartGrillOrderProductItem = true)
         {
             if (isSmartGrillOrderProductItem)
             {
                 var smartGrillAmount = 0;
                 var smartGrillFuelingCorrect = 0;
                 var smartGrillIncorrectAmount = 0;
-                foreach (var smartGrillModifier in grp)
+                foreach (var smartGrillModifier in modifiers)
                 {
                     // Only tagged modifiers with a positive default are counted. A modifier with a
                     // reduced but non-zero amount counts toward smartGrillAmount and toward
@@ -201,7 +201,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 // smartGrillAmount > 0 check keeps an item with no tagged modifiers from getting
                 // that line, since 0 == 0 would otherwise pass.
                 if (smartGrillIncorrectAmount == smartGrillAmount && smartGrillFuelingCorrect == 0 && smartGrillAmount > 0)
-                    return SmartGrillProductModifiersStrings(grp, true).Concat(new[] { "*БЕЗ ЗАПРАВКИ" });
+                    return SmartGrillProductModifiersStrings(modifiers, true).Concat(new[] { "*БЕЗ ЗАПРАВКИ" });
                 
                 // A compressed list needs exactly one tagged modifier at its default amount and
                 // all other tagged ones at zero. For example three tagged dressings with amounts
@@ -210,16 +210,16 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                 return smartGrillIncorrectAmount + smartGrillFuelingCorrect == smartGrillAmount
                        && smartGrillFuelingCorrect == 1
                        && smartGrillIncorrectAmount > 0
-                    ? SmartGrillProductModifiersStrings(grp, true)
-                    : SmartGrillProductModifiersStrings(grp, false);
+                    ? SmartGrillProductModifiersStrings(modifiers, true)
+                    : SmartGrillProductModifiersStrings(modifiers, false);
             }
 
-            return ProductModifiersStrings(grp);
+            return ProductModifiersStrings(modifiers);
         }
 
-        private IEnumerable<string> SmartGrillProductModifiersStrings(IEnumerable<OrderProductItemModifier> grp, bool compressed)
+        private IEnumerable<string> SmartGrillProductModifiersStrings(IEnumerable<OrderProductItemModifier> modifiers, bool compressed)
         {
-            foreach (var modifier in grp.Where(a => a.Name != null))
+            foreach (var modifier in modifiers.Where(a => a.Name != null))
             {
                 var isSmartGrill = modifier.SmartGrill;
                 // In compressed mode, a tagged modifier at zero prints nothing, because its
@@ -255,9 +255,9 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             }
         }
 
-        private IEnumerable<string> ProductModifiersStrings(IEnumerable<OrderProductItemModifier> grp)
+        private IEnumerable<string> ProductModifiersStrings(IEnumerable<OrderProductItemModifier> modifiers)
         {
-            foreach (var modifier in grp.Where(a => a.Name != null))
+            foreach (var modifier in modifiers.Where(a => a.Name != null))
             {
                 // Without compression, any difference from the default prints with its size, for
                 // example default 2 and amount 0.5 prints "БЕЗ 1.5".
