@@ -41,7 +41,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             outerDict[outerKey][innerKey] = value;
         }
 
-        public IEnumerable<SpecGrillDocumentData> GetData(IKitchenOrder order, IProductTagGroup sgTag, IProductTagGroup psgTag, string cashName, string lineName, Terminal terminal, Guid id)
+        public IEnumerable<SpecGrillDocumentData> GetData(IKitchenOrder order, IProductTagGroup sgTag, IProductTagGroup psgTag, string cashName, string lineName, Terminal terminal, Guid itemId)
         {
             if (!_printedSpecGrillDeletedOrderItemsPerTerminal.TryGetValue(terminal.Id, out var printedSpecGrillDeletedOrderItems))
                 printedSpecGrillDeletedOrderItems = new Dictionary<Guid, List<Guid>>();
@@ -53,7 +53,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
             if (!printedSpecGrillKitchenOrderItems.TryGetValue(order.Id, out var printedSpecGrillKitchenOrderItemModifiers))
                 printedSpecGrillKitchenOrderItemModifiers = new List<SpecGrillOrderProductItem>();
 
-            foreach (var kitchenOrderProductItem in order.Items.OfType<IKitchenOrderProductItem>().Where(i => i.Id == id))
+            foreach (var kitchenOrderProductItem in order.Items.OfType<IKitchenOrderProductItem>().Where(i => i.Id == itemId))
             {
                 // Only items whose psgTag value is "Yes" are handled. An item already recorded as
                 // deleted is skipped, so its cancellation ticket is produced only once per

@@ -13,6 +13,6 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services.Contracts
     /// </summary>
     public interface ISpecGrillDataProvider
     {
-        IEnumerable<SpecGrillDocumentData> GetData(IKitchenOrder order, IProductTagGroup sgTag, IProductTagGroup psgTag, string cashName, string lineName, Terminal terminal, Guid id);
+        IEnumerable<SpecGrillDocumentData> GetData(IKitchenOrder order, IProductTagGroup sgTag, IProductTagGroup psgTag, string cashName, string lineName, Terminal terminal, Guid itemId);
     }
 }
