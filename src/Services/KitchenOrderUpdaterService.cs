@@ -242,12 +242,12 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
                         var comboPositionInKitchenOrder = ctx.KitchenOrder.Items.FirstOrDefault(x => x.BaseOrderItemId == comboGroup.Value);
                         if (comboPositionInKitchenOrder != null)
                         {
-                            var oldComboTag = _pluginContextService.GetKitchenOrderItemAllExternalData(ctx.KitchenOrder, comboPositionInKitchenOrder.BaseOrderItemId, false);
+                            var itemExternalData = _pluginContextService.GetKitchenOrderItemAllExternalData(ctx.KitchenOrder, comboPositionInKitchenOrder.BaseOrderItemId, false);
                             // Example: tag "BREAKFAST" becomes "BRE"; "AB" stays "AB".
                             var comboTag = kitchenTag.Length >= 3 ? kitchenTag.Substring(0, 3) : kitchenTag;
                             // Writes when the item has no ComboTag yet or holds a different one. A
                             // stored null value is never replaced.
-                            if (!oldComboTag.TryGetValue("ComboTag", out string oldComboTagValue) || (oldComboTagValue != null && !oldComboTagValue.Equals(comboTag)))
+                            if (!itemExternalData.TryGetValue("ComboTag", out string oldComboTagValue) || (oldComboTagValue != null && !oldComboTagValue.Equals(comboTag)))
                             {
                                 _log.InfoFormat("{0} Try add to kitchen order item '{1}' value: '{2}'.", logPrefix, comboPositionInKitchenOrder.Id, comboTag);
 
