@@ -270,9 +270,9 @@ internal sealed class ExternalDataManager : IExternalDataManager
         return !string.IsNullOrEmpty(data);
     }
 
-    public bool GetSkipForward(Guid orderDataId, [CallerMemberName] string? callingMethod = "")
+    public bool GetSkipForward(Guid kitchenOrderId, [CallerMemberName] string? callingMethod = "")
     {
-        string? data = GetExternalDataByKey(orderDataId, "SkipForward", callingMethod);
+        string? data = GetExternalDataByKey(kitchenOrderId, "SkipForward", callingMethod);
         // A missing or non-boolean value counts as false; only a case-insensitive "true" returns
         // true.
         return bool.TryParse(data, out bool result) && result;

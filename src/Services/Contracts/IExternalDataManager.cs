@@ -49,5 +49,5 @@ internal interface IExternalDataManager
 
     bool GetIsParked(Guid kitchenOrderId, [CallerMemberName] string? callingMethod = "");
 
-    bool GetSkipForward(Guid orderDataId, [CallerMemberName] string? callingMethod = "");
+    bool GetSkipForward(Guid kitchenOrderId, [CallerMemberName] string? callingMethod = "");
 }
