@@ -158,8 +158,8 @@ internal sealed class ExternalDataManager : IExternalDataManager
     public TData? GetKitchenOrderData<TData>(Guid kitchenOrderId, ExternalDataType dataType = ExternalDataType.Data, [CallerMemberName] string? callingMethod = "") where TData : new()
     {
         // An ExternalDataType outside Data and State maps to a null key.
-        string selectedDataType = SelectDataType(dataType);
-        string? data = GetExternalDataByKey(kitchenOrderId, selectedDataType, callingMethod);
+        string key = SelectKey(dataType);
+        string? data = GetExternalDataByKey(kitchenOrderId, key, callingMethod);
         if (string.IsNullOrEmpty(data))
         {
             return default;
@@ -179,13 +179,13 @@ internal sealed class ExternalDataManager : IExternalDataManager
 
     public string? GetKitchenOrderDataString(IKitchenOrder kitchenOrder, ExternalDataType dataType = ExternalDataType.Data, bool internalOnly = false, [CallerMemberName] string? callingMethod = "")
     {
-        string selectedDataType = SelectDataType(dataType);
+        string key = SelectKey(dataType);
         string? data = null;
         // The order's own ExternalData dictionary is checked first; the service lookup is used
         // only when that gives nothing and internalOnly is false.
         if (kitchenOrder.ExternalData is { Count: not 0 })
         {
-            data = GetInternalDataString(kitchenOrder, selectedDataType);
+            data = GetInternalDataString(kitchenOrder, key);
         }
             
         if (internalOnly)
@@ -196,7 +196,7 @@ internal sealed class ExternalDataManager : IExternalDataManager
         // An empty string found locally counts as missing and falls through to the service lookup.
         if (string.IsNullOrEmpty(data))
         {
-            data = GetExternalDataByKey(kitchenOrder, selectedDataType, callingMethod);
+            data = GetExternalDataByKey(kitchenOrder, key, callingMethod);
         }
         return data;
     }
@@ -320,19 +320,19 @@ internal sealed class ExternalDataManager : IExternalDataManager
         }
     }
 
-    private string? SelectDataType(ExternalDataType dataType)
+    private string? SelectKey(ExternalDataType dataType)
     {
-        string? selectedDataType = null;
+        string? key = null;
         switch (dataType)
         {
             case ExternalDataType.Data:
-                selectedDataType = _dataKey;
+                key = _dataKey;
                 break;
             case ExternalDataType.State:
-                selectedDataType = _stateKey;
+                key = _stateKey;
                 break;
         }
-        return selectedDataType;
+        return key;
     }
 
     private string? GetInternalDataString(IKitchenOrder kitchenOrder, string key)
