@@ -216,7 +216,7 @@ internal sealed class ExternalDataManager : IExternalDataManager
     /// </summary>
     public DateTime? GetDateShown(IKitchenOrder kitchenOrder, bool internalOnly = true)
     {
-        string? dateShown = null!;
+        string? dateShown = null;
         if (kitchenOrder.ExternalData is { Count: not 0 })
         {
             dateShown = GetInternalDataString(kitchenOrder, "DATE_SHOWN");
