@@ -85,7 +85,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services
 					return;
 				}
 
-				var existingOrders = _pluginContextService.GetKitchenOrders(isClosed: false)
+				var existingOrders = _pluginContextService.GetKitchenOrders(includeExternalData: false)
 					.ToDictionary(o => o.Id, o => o);
 
 				int restoredCount = 0;

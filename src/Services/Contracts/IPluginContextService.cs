@@ -50,7 +50,7 @@ namespace Brarovo.Front.Api.KdsBalancerPlugin.Services.Contracts
 
         IKitchenOrder TryGetKitchenOrderById(Guid kitchenOrderId);
 
-        IReadOnlyCollection<IKitchenOrder> GetKitchenOrders(bool isClosed = false);
+        IReadOnlyCollection<IKitchenOrder> GetKitchenOrders(bool includeExternalData = false);
 
         IOrder GetOrderById(Guid orderId);
 
